@@ -1,0 +1,26 @@
+/*
+ * Identifies a tracked error by operation type, parameter and message text, and serves as the key
+ * of the engine's error table. Equals compares only operation type and parameter, so resolution
+ * lookups match whatever the message text is.
+ */
+namespace Solneno.NPoint.ErrorMessaging {
+    internal class NPointErrorMessage {
+        public OperationType OperationType { get; set; }
+        public string ErrorParameter { get; set; }
+        public string Message { get; set; }
+
+        public NPointErrorMessage(OperationType operationType, string errorParameter, string message) {
+            OperationType = operationType;
+            ErrorParameter = errorParameter;
+            Message = message;
+        }
+
+        public override int GetHashCode() {
+            return OperationType.GetHashCode() + ErrorParameter.GetHashCode() + Message.GetHashCode();
+        }
+        public override bool Equals(object obj) {
+            NPointErrorMessage tempObj = (NPointErrorMessage)obj;
+            return (OperationType == tempObj.OperationType && ErrorParameter == tempObj.ErrorParameter);
+        }
+    }
+}
