@@ -180,7 +180,7 @@ namespace NPoint.ModuleInterface
 
             string _error = string.Empty;
 
-            if (!_errorMessaging.RaiseError(errorOperation, errorParameter, message, methodName, sourceID, targetID, transactionID, b2bUrl, e, out _error))
+            if (!_errorMessaging.RaiseError(errorOperation, errorParameter, message, methodName, sourceID, targetID, transactionID, b2bUrl, e, ref _error))
             {
                 _logger.Error(string.Format("Failed sending error email. Email message: {0}. Error occurred: {1}", message, _error));
             }
@@ -199,7 +199,7 @@ namespace NPoint.ModuleInterface
 
             string _error = string.Empty;
 
-            if (!_errorMessaging.ErrorResolved(successOperation, errorParameter, message, out _error))
+            if (!_errorMessaging.ErrorResolved(successOperation, errorParameter, message, ref _error))
             {
                 _logger.Error(string.Format("Failed sending resolve message. Email message: {0}. Error occurred: {1}", message, _error));
             }

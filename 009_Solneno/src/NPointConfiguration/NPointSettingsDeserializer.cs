@@ -545,7 +545,7 @@ namespace NPointConfiguration
             {
                 // BinaryFormatter is disabled by default on .NET 8, so its support switch is
                 // turned on before the formatter is created.
-                AppContext.SetSwitch("System.Runtime.Serialization.Formatters.Binary.BinaryFormatter.IsSupported", true);
+                AppContext.SetSwitch("System.Runtime.Serialization.EnableUnsafeBinaryFormatterSerialization", true);
                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter SettingsSaver = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                 // The binder limits the stream to the settings types and maps their names onto
                 // this assembly.
@@ -588,7 +588,7 @@ namespace NPointConfiguration
                     ReadCommentHandling = System.Text.Json.JsonCommentHandling.Skip
                 };
 
-                LegacyJsonSettingsCollection legacy = System.Text.Json.JsonSerializer.Deserialize<LegacyJsonSettingsCollection>(buffer, options);
+                LegacyJsonSettingsCollection legacy = System.Text.Json.JsonSerializer.Deserialize<LegacyJsonSettingsCollection>(System.Text.Encoding.UTF8.GetString(buffer).TrimStart('\uFEFF'), options);
 
                 // A file holding just the JSON literal null deserializes to null and is rejected
                 // here.

@@ -190,7 +190,7 @@ internal class NPointWriter : NPointModuleBase
             _logger.Info("site.SolnenoSettingsSourceSiteID:" + site.SolnenoSettingsSourceSiteID);
             // A false result means the server reported an error, with its text in error. A true
             // result with a null inTransaction means nothing is waiting.
-            if (!b2bClient.GetTransaction(site.SolnenoSettingsSourceSiteID, ref inTransaction, ref inAttachments, ref xmlData, ref error))
+            if (!b2bClient.GetTransaction(site.SolnenoSettingsSourceSiteID, out inTransaction, out inAttachments, out xmlData, ref error))
             {
                 isError = true;
                 _logger.Error($"Server error in GetTransaction: {error}");

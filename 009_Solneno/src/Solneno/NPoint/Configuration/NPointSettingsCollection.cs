@@ -663,8 +663,10 @@ namespace Solneno.NPoint.Configuration
             }
 
             // A serialized Dictionary with string keys carries its comparer, so the runtime type
-            // of the default string comparer has to be allowed too.
-            if (type == EqualityComparer<string>.Default.GetType())
+            // of the default string comparer has to be allowed too, and the generic comparer type
+            // it is written as (newer runtimes use another type for the default).
+            if (type == EqualityComparer<string>.Default.GetType() ||
+                type == typeof(EqualityComparer<string>).Assembly.GetType("System.Collections.Generic.GenericEqualityComparer`1").MakeGenericType(typeof(string)))
             {
                 return true;
             }
