@@ -17,10 +17,12 @@ using Solneno.NPoint.Manager.Interface;
 using NorleRia;
 using System.Configuration;
 using System.Diagnostics;
+using System.Drawing;
 using System.Reflection;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Text;
+using System.Windows.Forms;
 
 namespace NPointConfigurationManager
 {
@@ -690,7 +692,7 @@ namespace NPointConfigurationManager
         {
             return new NPointSettings
             {
-                IDEncrypted = new Cryptographer().Encrypt(Guid.NewGuid().ToString(), "<encryption-key>"),
+                IDEncrypted = new Cryptographer().Encrypt(Guid.NewGuid().ToString(), "ENCRYPTION_KEY_PLACEHOLDER"),
                 ComponentName = "",
                 CompanyName = "",
                 TargetID = "ProcessManager_e4e833cc-0002-405f-a6ba-9292151879dfxxx"
@@ -794,7 +796,7 @@ namespace NPointConfigurationManager
                 currentSite.B2BServiceUrl = tbB2BServiceURL.Text;
                 // The source ID is stored twice, once encrypted with Cryptographer and once as
                 // typed.
-                currentSite.SourceSiteIDEncrypted = new Cryptographer().Encrypt(tbSourceID.Text, "<encryption-key>");
+                currentSite.SourceSiteIDEncrypted = new Cryptographer().Encrypt(tbSourceID.Text, "ENCRYPTION_KEY_PLACEHOLDER");
                 currentSite.SourceSiteID = tbSourceID.Text;
 
                 // Update site name in site combobox and configuration

@@ -35,8 +35,8 @@ namespace NPoint.Reader
             _logger = LogManager.GetLogger("ReaderLog");
             _logger.Info("Initializing reader...");
 
-            _backupFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Transaction backup";
-            _badTransactionFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Bad Transaction";
+            _backupFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Transaction backup");
+            _badTransactionFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Bad Transaction");
 
             _requiredRights = FileSystemRights.Read;
         }

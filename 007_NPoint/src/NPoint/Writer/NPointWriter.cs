@@ -70,9 +70,8 @@ internal class NPointWriter : NPointModuleBase
         _logger = LogManager.GetLogger("WriterLog");
 
         _logger.Info("Initializing writer...");
-        // GetDirectoryName of the assembly location gives the executable's folder, and the literal
-        // backslash makes this a Windows path.
-        _badTransactionFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + $"\\Bad Transaction";
+        // GetDirectoryName of the assembly location gives the executable's folder.
+        _badTransactionFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Bad Transaction");
         // Write is the only file-system right this module needs, because it only creates files.
         _requiredRights = FileSystemRights.Write;
     }

@@ -427,11 +427,11 @@ namespace Solneno.NPoint.Configuration
             // manager folder, the sibling project folder, then the build outputs. For example,
             // with a stored path that no longer exists and C:\NPoint\Manager\NPointWriter.exe
             // present, that second candidate wins.
-            deserializedInfo.WriterFolderPath = Path.GetDirectoryName(GetFirstExistsPath(
+            deserializedInfo.WriterFolderPath = GetDirectoryName(GetFirstExistsPath(
                 new[] { deserializedInfo.WriterExePath, Path.Combine(managerFolder, "NPointWriter.exe"), projectRelativeWriter },
                 writerDevPaths));
 
-            deserializedInfo.ReaderFolderPath = Path.GetDirectoryName(GetFirstExistsPath(
+            deserializedInfo.ReaderFolderPath = GetDirectoryName(GetFirstExistsPath(
                 new[] { deserializedInfo.ReaderExePath, Path.Combine(managerFolder, "NPointReader.exe"), projectRelativeReader },
                 readerDevPaths));
 
@@ -449,9 +449,8 @@ namespace Solneno.NPoint.Configuration
                 new[] { deserializedInfo.ReaderExePath, Path.Combine(managerFolder, "NPointReader.exe"), projectRelativeReader },
                 readerDevPaths);
 
-            // Joined with a backslash, so a manager folder of C:\NPoint\Manager gives
-            // C:\NPoint\Manager\Update.
-            deserializedInfo.UpdateFolder = deserializedInfo.ManagerFolder + @"\Update";
+            // A manager folder of C:\NPoint\Manager gives C:\NPoint\Manager\Update.
+            deserializedInfo.UpdateFolder = Path.Combine(deserializedInfo.ManagerFolder, "Update");
 
             // Zero or negative values, including the default 0 of a missing field, become 7 days.
             if (deserializedInfo.DaysToSaveBackup < 1)
@@ -490,6 +489,15 @@ namespace Solneno.NPoint.Configuration
                     return NPointSettings[ID];
                 }                
             }
+        }
+
+        /// <summary>
+        /// Folder of a found executable; null when none was found, on .NET Framework (Mono) too,
+        /// where Path.GetDirectoryName throws for an empty path.
+        /// </summary>
+        private static string GetDirectoryName(string path)
+        {
+            return string.IsNullOrEmpty(path) ? null : Path.GetDirectoryName(path);
         }
 
         /// <summary>

@@ -789,8 +789,8 @@ namespace Solneno.NPoint.Manager
 
         private void StartUpdater(string updateFilePath, string configFilePath)
         {
-            string readerFolder = _config.ReaderExePath.Replace("\\" + Path.GetFileName(_config.ReaderExePath), string.Empty);
-            string writerFolder = _config.WriterExePath.Replace("\\" + Path.GetFileName(_config.WriterExePath), string.Empty);
+            string readerFolder = Path.GetDirectoryName(_config.ReaderExePath);
+            string writerFolder = Path.GetDirectoryName(_config.WriterExePath);
             string args = $"{Process.GetCurrentProcess().Id} \"{updateFilePath}\" \"{configFilePath}\" \"{Path.GetDirectoryName(Assembly.GetCallingAssembly().Location)}\" \"{readerFolder}\" \"{writerFolder}\" \"{_config.ConfigurationManagerFolder}\"";
             _managerLog.Info("Starting updater with arguments: " + args);
             using (Process update = Process.Start(new ProcessStartInfo(_config.UpdaterExePath, args)))
@@ -802,12 +802,12 @@ namespace Solneno.NPoint.Manager
 
         private string GetUpdateDownloadFilePath()
         {
-            return _config.UpdateFolder + "\\Update.zip";
+            return Path.Combine(_config.UpdateFolder, "Update.zip");
         }
 
         private string GetConfigDownloadFilePath()
         {
-            return _config.UpdateFolder + "\\data.bin";
+            return Path.Combine(_config.UpdateFolder, "data.bin");
         }
 
         #endregion

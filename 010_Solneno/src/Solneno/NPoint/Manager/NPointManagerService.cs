@@ -25,9 +25,10 @@ namespace Solneno.NPoint.Manager
         private ManagerEngine? _manager;
         private IWebHost? _namedPipeHost;
 
-        public NPointManagerService()
+        public NPointManagerService(IHostApplicationLifetime lifetime)
         {
             _logger.Info("Initializing NPointManagerService...");
+            _stopCts.Token.Register(lifetime.StopApplication);
         }
 
         protected override Task ExecuteAsync(CancellationToken stoppingToken)
