@@ -23,5 +23,9 @@ done
 dotnet publish 005_NPointConfigurationManager/NPointConfigurationManager.csproj -c Release -o "$DIR/ConfigurationManager" -nologo -v q
 ln -sfn "$DIR/NPointConfiguration" "$DIR/ConfigurationManager/NPointConfiguration"
 ln -sfn "$DIR/logs" "$DIR/ConfigurationManager/logs"
+# Its About box reads the versions of NPointManager.exe, NPointReader.exe and NPointWriter.exe beside it.
+for name in NPointManager NPointReader NPointWriter; do
+    ln -sfn "$DIR/$name.dll" "$DIR/ConfigurationManager/$name.exe"
+done
 
 echo "Installed into $DIR; start with: $DIR/NPointManager"
