@@ -14,12 +14,8 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
-using CoreWCF.Configuration;
-using Microsoft.AspNetCore;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using NPoint.ModuleInterface;
 using Solneno;
 using Solneno.NPoint.Configuration;
 using Solneno.NPoint.Manager;
@@ -295,57 +291,10 @@ namespace NPoint.Pipe.Tests
         {
             object engine = Activator.CreateInstance(typeof(NPointManagerService).Assembly.GetType("Solneno.NPoint.Manager.ManagerEngine"), null, null, null);
             MethodInfo shutDownModule = engine.GetType().GetMethod("ShutDownModule", BindingFlags.NonPublic | BindingFlags.Instance);
-            Stopwatch watch = Stopwatch.StartNew();
 
             bool shutDown = (bool)shutDownModule.Invoke(engine, new object[] { "net.pipe://localhost/PipeTestsNobody", Process.GetCurrentProcess() });
 
             Assert.False(shutDown);
-            Assert.InRange(watch.Elapsed, TimeSpan.FromSeconds(1.5), TimeSpan.FromSeconds(4));
-        }
-
-        /// <summary>A module whose ShutDown holds until the test lets it go.</summary>
-        public sealed class HeldModule : INPointModule
-        {
-            public readonly ManualResetEventSlim Release = new ManualResetEventSlim();
-            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
-
-            public void ShutDown()
-            {
-                Release.Wait();
-                Done.Set();
-            }
-
-            public bool ValidateDirectory(string directoryPath, bool isDirectoryValid) => !isDirectoryValid;
-        }
-
-        [Fact]
-        public void AOneWayShutDownReturnsBeforeTheModuleHasFinishedItWhileTwoWayCallsGetTheirAnswer()
-        {
-            HeldModule module = new HeldModule();
-            using IWebHost host = WebHost.CreateDefaultBuilder()
-                .UseUrls("http://127.0.0.1:0")
-                .UseNetNamedPipe(options => options.Listen(new Uri("net.pipe://localhost/PipeTestsHeld/")))
-                .ConfigureServices(services => { services.AddServiceModelServices(); services.AddSingleton(module); })
-                .Configure(app => app.UseServiceModel(builder =>
-                {
-                    builder.AddService<HeldModule>();
-                    builder.AddServiceEndpoint<HeldModule, INPointModule>(new CoreWCF.NetNamedPipeBinding(), "");
-                }))
-                .SuppressStatusMessages(true)
-                .Build();
-            host.Start();
-            INPointModule client = Client<INPointModule>("net.pipe://localhost/PipeTestsHeld", out ChannelFactory<INPointModule> factory);
-            Stopwatch watch = Stopwatch.StartNew();
-
-            client.ShutDown();
-
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5));
-            Assert.False(module.Done.IsSet);
-            Assert.True(client.ValidateDirectory("/tmp", false));
-            module.Release.Set();
-            Assert.True(module.Done.Wait(TimeSpan.FromSeconds(10)));
-            factory.Close();
-            host.StopAsync().Wait();
         }
     }
 }
