@@ -87,8 +87,11 @@ namespace Solneno.NPoint.ErrorMessaging {
             // flag stay as they were and no second alert is queued. The due time is construction
             // time plus the interval, not raise time: with 120000 ms, an error raised five minutes
             // after start is already due at the next tick.
-            if (!_errorOperations.Keys.Contains(_NPointErrorMessage))
-                _errorOperations.Add(_NPointErrorMessage, new KeyValuePair<DateTime, bool>(_start.AddMilliseconds(_sendEmailTimeInterval), false));
+            lock (_errorOperations)
+            {
+                if (!_errorOperations.Keys.Contains(_NPointErrorMessage))
+                    _errorOperations.Add(_NPointErrorMessage, new KeyValuePair<DateTime, bool>(_start.AddMilliseconds(_sendEmailTimeInterval), false));
+            }
             return true;
         }
 
@@ -99,22 +102,25 @@ namespace Solneno.NPoint.ErrorMessaging {
         public bool ErrorResolved(OperationType resolvedOperation, string errorParameter, string message, ref string error) {
             NPointErrorMessage _NPointErrorMessage = new NPointErrorMessage(resolvedOperation, errorParameter, message);
             NPointErrorMessage _tempNPointErrorMessage = null;
-            for (int i = 0; i < _errorOperations.Count; i++)
+            lock (_errorOperations)
             {
-                _tempNPointErrorMessage = _errorOperations.Keys.ElementAt(i);
-                // Equals matches on operation type and parameter, so the resolving message need
-                // not equal the raised one.
-                if (_NPointErrorMessage.Equals(_tempNPointErrorMessage))
+                for (int i = 0; i < _errorOperations.Count; i++)
                 {
-                    // Only an error whose alert was already emailed is removed and announced; an
-                    // unsent one stays tracked and is still alerted when due.
-                    if (_errorOperations[_tempNPointErrorMessage].Value)
+                    _tempNPointErrorMessage = _errorOperations.Keys.ElementAt(i);
+                    // Equals matches on operation type and parameter, so the resolving message need
+                    // not equal the raised one.
+                    if (_NPointErrorMessage.Equals(_tempNPointErrorMessage))
                     {
-                        // Returning right after Remove keeps the index loop from continuing over
-                        // the shrunken collection.
-                        _errorOperations.Remove(_tempNPointErrorMessage);
-                        return SendEmail(String.Format("Resolved - {0} error in NPoint component {1} (ID {2})", resolvedOperation.ToString(), _nPointComponentName, _nPointComponentID),
-                            message, ref error);
+                        // Only an error whose alert was already emailed is removed and announced; an
+                        // unsent one stays tracked and is still alerted when due.
+                        if (_errorOperations[_tempNPointErrorMessage].Value)
+                        {
+                            // Returning right after Remove keeps the index loop from continuing over
+                            // the shrunken collection.
+                            _errorOperations.Remove(_tempNPointErrorMessage);
+                            return SendEmail(String.Format("Resolved - {0} error in NPoint component {1} (ID {2})", resolvedOperation.ToString(), _nPointComponentName, _nPointComponentID),
+                                message, ref error);
+                        }
                     }
                 }
             }
@@ -132,21 +138,24 @@ namespace Solneno.NPoint.ErrorMessaging {
         }
 
         private void PerformEmailSendByInterval() {
-            
-
-            // Loops over a snapshot copy so entries can be updated inside the loop.
-            foreach (KeyValuePair<NPointErrorMessage, KeyValuePair<DateTime, bool>> pair in _errorOperations.ToList())
+            // The timer runs this on a pool thread while callers raise and resolve errors, so the
+            // table is only touched under its lock, which also keeps mail sends one at a time.
+            lock (_errorOperations)
             {
-                if (!pair.Value.Value)
+                // Loops over a snapshot copy so entries can be updated inside the loop.
+                foreach (KeyValuePair<NPointErrorMessage, KeyValuePair<DateTime, bool>> pair in _errorOperations.ToList())
                 {
-                    if (pair.Value.Key <= DateTime.Now)
+                    if (!pair.Value.Value)
                     {
-                        string error = string.Empty;
-                        KeyValuePair<NPointErrorMessage, KeyValuePair<DateTime, bool>> kvp = (KeyValuePair<NPointErrorMessage, KeyValuePair<DateTime, bool>>)pair;
-                        // The flag is set only when the send succeeded, so a failed send is
-                        // retried on the next tick; the send error text is discarded.
-                        if (SendEmail(string.Format("{0} error in NPoint component {1} (ID {2})", kvp.Key.OperationType.ToString(), _nPointComponentName, _nPointComponentID), kvp.Key.Message, ref error))
-                            _errorOperations[pair.Key] = new KeyValuePair<DateTime, Boolean>(pair.Value.Key, true);
+                        if (pair.Value.Key <= DateTime.Now)
+                        {
+                            string error = string.Empty;
+                            KeyValuePair<NPointErrorMessage, KeyValuePair<DateTime, bool>> kvp = (KeyValuePair<NPointErrorMessage, KeyValuePair<DateTime, bool>>)pair;
+                            // The flag is set only when the send succeeded, so a failed send is
+                            // retried on the next tick; the send error text is discarded.
+                            if (SendEmail(string.Format("{0} error in NPoint component {1} (ID {2})", kvp.Key.OperationType.ToString(), _nPointComponentName, _nPointComponentID), kvp.Key.Message, ref error))
+                                _errorOperations[pair.Key] = new KeyValuePair<DateTime, Boolean>(pair.Value.Key, true);
+                        }
                     }
                 }
             }
@@ -159,8 +168,11 @@ namespace Solneno.NPoint.ErrorMessaging {
         private bool InternalRaiseError(OperationType errorOperation, string errorParameter, string message) {
             WriteToWindowsEventLog(string.Format("{0} error: {1}{2}In: {3}", errorOperation.ToString(), message, Environment.NewLine, errorParameter));
             NPointErrorMessage _NPointErrorMessage = new NPointErrorMessage(errorOperation, errorParameter, message);
-            if (!_errorOperations.Keys.Contains(_NPointErrorMessage))
-                _errorOperations.Add(_NPointErrorMessage, new KeyValuePair<DateTime, bool>(_start.AddMilliseconds(_sendEmailTimeInterval), false));
+            lock (_errorOperations)
+            {
+                if (!_errorOperations.Keys.Contains(_NPointErrorMessage))
+                    _errorOperations.Add(_NPointErrorMessage, new KeyValuePair<DateTime, bool>(_start.AddMilliseconds(_sendEmailTimeInterval), false));
+            }
             return true;
         }
 
@@ -171,16 +183,19 @@ namespace Solneno.NPoint.ErrorMessaging {
             string error = string.Empty;
             NPointErrorMessage _NPointErrorMessage = new NPointErrorMessage(resolvedOperation, errorParameter, message);
             NPointErrorMessage _tempNPointErrorMessage = null;
-            for (int i = 0; i < _errorOperations.Count; i++)
+            lock (_errorOperations)
             {
-                _tempNPointErrorMessage = _errorOperations.Keys.ElementAt(i);
-                if (_NPointErrorMessage.Equals(_tempNPointErrorMessage))
+                for (int i = 0; i < _errorOperations.Count; i++)
                 {
-                    if (_errorOperations[_tempNPointErrorMessage].Value)
+                    _tempNPointErrorMessage = _errorOperations.Keys.ElementAt(i);
+                    if (_NPointErrorMessage.Equals(_tempNPointErrorMessage))
                     {
-                        _errorOperations.Remove(_tempNPointErrorMessage);
-                        return SendEmail(String.Format("Resolved - {0} error in NPoint component {1} (ID {2})", resolvedOperation.ToString(), _nPointComponentName, _nPointComponentID),
-                            message, ref error);
+                        if (_errorOperations[_tempNPointErrorMessage].Value)
+                        {
+                            _errorOperations.Remove(_tempNPointErrorMessage);
+                            return SendEmail(String.Format("Resolved - {0} error in NPoint component {1} (ID {2})", resolvedOperation.ToString(), _nPointComponentName, _nPointComponentID),
+                                message, ref error);
+                        }
                     }
                 }
             }
@@ -192,7 +207,7 @@ namespace Solneno.NPoint.ErrorMessaging {
             Boolean retVal = false;
             // The body is HTML, so line breaks become <br> tags to keep them in the mail.
             message = message.Replace(Environment.NewLine, "<br>");
-            MailMessage mailMessage;
+            MailMessage mailMessage = null;
             try {
                 mailMessage = new MailMessage();
                 mailMessage.IsBodyHtml = true;
@@ -205,6 +220,7 @@ namespace Solneno.NPoint.ErrorMessaging {
                     mailMessage.To.Add(new MailAddress(mailAddress));
             }
             catch (Exception E) {
+                mailMessage?.Dispose();
                 error = CatFullExceptionToError("Error initializing email:", E);
                 return false;
             }
@@ -216,6 +232,9 @@ namespace Solneno.NPoint.ErrorMessaging {
             }
             catch (Exception E) {
                 error = CatFullExceptionToError("Error sending mail", E);
+            }
+            finally {
+                mailMessage.Dispose();
             }
 
             return retVal;

@@ -1,6 +1,6 @@
 /*
- * Identifies a tracked error by operation type, parameter and message text, and serves as the key
- * of the engine's error table. Equals compares only operation type and parameter, so resolution
+ * Holds a tracked error's operation type, parameter and message text, and serves as the key of the
+ * engine's error table. Equals and the hash code use only operation type and parameter, so table
  * lookups match whatever the message text is.
  */
 namespace Solneno.NPoint.ErrorMessaging {
@@ -16,7 +16,7 @@ namespace Solneno.NPoint.ErrorMessaging {
         }
 
         public override int GetHashCode() {
-            return OperationType.GetHashCode() + ErrorParameter.GetHashCode() + Message.GetHashCode();
+            return OperationType.GetHashCode() + ErrorParameter.GetHashCode();
         }
         public override bool Equals(object obj) {
             NPointErrorMessage tempObj = (NPointErrorMessage)obj;

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
 using NPoint.Communication;
@@ -124,6 +125,25 @@ namespace NPoint.B2B.Tests
         }
 
         [Fact]
+        public void AFileReadInterruptedByShutDownFailsWithoutATransactionFile()
+        {
+            NPointOutputItem item = new NPointOutputItem(new NPointSettings { ID = "A", SourceSiteID = "A" }, "S1", "Order");
+            bool read = true;
+            string error = string.Empty;
+            Thread reading = new Thread(() =>
+            {
+                Thread.CurrentThread.Interrupt();
+                read = item.SetTransactionFile(Path.Combine(_dir, "locked-or-missing.xml"), "utf-8", ref error);
+            });
+            reading.Start();
+            reading.Join();
+
+            Assert.False(read);
+            Assert.Null(item.TransactionFile);
+            Assert.Contains("interrupted", error);
+        }
+
+        [Fact]
         public void WriterSavesByMatchingSessionAndTypeElseIntoDefaultFolderAndSendsStatus()
         {
             using var service = new StandIn();
@@ -150,6 +170,45 @@ namespace NPoint.B2B.Tests
 
             Assert.Equal("<invoice/>", File.ReadAllText(Path.Combine(OutputFolder, "Bad Transaction", id + ".xml")));
             service.WaitFor("SetStatus Fail for transaction " + id);
+        }
+
+        [Fact]
+        public void WriterSkipsATransactionThatArrivesWithoutXdcData()
+        {
+            // A B2B service whose GetTransaction answers with a transaction but an empty XDC string,
+            // and fails every other call.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+            listener.Stop();
+            using var service = new HttpListener();
+            service.Prefixes.Add(url);
+            service.Start();
+            var transaction = new MemoryStream();
+            new DataContractSerializer(typeof(RemoteFileInfo), "fiTransactionBuffer", "http://tempuri.org/").WriteObject(transaction, FileInfo("t.xml", Encoding.UTF8.GetBytes("<order/>"), "utf-8"));
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                while (service.IsListening)
+                {
+                    HttpListenerContext call = service.GetContext();
+                    bool get = call.Request.Headers["SOAPAction"].Contains("GetTransaction");
+                    call.Response.StatusCode = get ? 200 : 500;
+                    call.Response.ContentType = "text/xml; charset=utf-8";
+                    byte[] reply = Encoding.UTF8.GetBytes("<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body>" + (get
+                        ? "<GetTransactionResponse xmlns=\"http://tempuri.org/\"><GetTransactionResult>true</GetTransactionResult><sXDCString></sXDCString>" +
+                          Encoding.UTF8.GetString(transaction.ToArray()) + "<sErr></sErr></GetTransactionResponse>"
+                        : "<s:Fault><faultcode>s:Client</faultcode><faultstring>not served</faultstring></s:Fault>") + "</s:Body></s:Envelope>");
+                    call.Response.OutputStream.Write(reply);
+                    call.Response.Close();
+                }
+            });
+            NPointSettings site = WritingSite(null, ("default", null, Folder("in"), null, 0));
+            site.B2BServiceUrl = url + "B2B";
+
+            new WriterPass(Settings(site)).Pass();
+
+            Assert.Empty(Directory.GetFiles(Path.Combine(_dir, "in")));
+            Assert.False(Directory.Exists(Path.Combine(OutputFolder, "Bad Transaction")));
         }
 
         [Fact]
@@ -190,7 +249,7 @@ namespace NPoint.B2B.Tests
 
         static NPointSettings WritingSite(StandIn service, params (string session, string type, string folder, string attachmentFolder, int savingDataOptions)[] folders)
         {
-            var site = new NPointSettings { ID = "B", SourceSiteID = "B", ComponentName = "Site B", B2BServiceUrl = service.Url + "/B2B" };
+            var site = new NPointSettings { ID = "B", SourceSiteID = "B", ComponentName = "Site B", B2BServiceUrl = service?.Url + "/B2B" };
             foreach (var f in folders)
             {
                 var settings = new WriteDataFolderSettings { Session = f.session, TransactionType = f.type, FolderPath = f.folder, Encoding = "utf-8" };

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Xml.Linq;
 using Solneno.NPoint.ErrorMessaging;
 using Xunit;
@@ -58,6 +59,17 @@ namespace NPoint.Library.Tests
 
             Assert.True(engine.ErrorResolved(OperationType.Network, "host", "up again", ref error));
             Assert.Equal(string.Empty, error);
+        }
+
+        [Fact]
+        public void AnErrorRaisedAgainWithOtherTextIsTrackedOnce()
+        {
+            string error = string.Empty;
+            ErrorMessagingEngine engine = NewEngine();
+            engine.RaiseError(OperationType.Network, "host", "down", "M", "A", "B", "T", null, null, ref error);
+            engine.RaiseError(OperationType.Network, "host", "still down", "M", "A", "B", "T", null, null, ref error);
+            var table = (System.Collections.IDictionary)typeof(ErrorMessagingEngine).GetField("_errorOperations", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(engine);
+            Assert.Equal(1, table.Count);
         }
     }
 }

@@ -27,6 +27,7 @@ namespace NPoint.Library.Tests
                 ConfigurationVersion = "3",
                 DaysToSaveBackup = 5,
                 NPointServiceUrl = "http://localhost:5001/NPointService",
+                SMTPServerPasswordEncrypted = new Cryptographer().Encrypt("smtp-secret", Key),
             };
             NPointSettings site = new NPointSettings
             {
@@ -50,6 +51,7 @@ namespace NPoint.Library.Tests
 
             Assert.Equal("Component", read.NPointComponentName);
             Assert.Equal("component-1", read.ComponentID);
+            Assert.Equal("smtp-secret", read.SMTPServerPassword);
             Assert.Equal(5, read.DaysToSaveBackup);
             Assert.Equal(60000, read.ReaderInterval);
             NPointSettings site = read[new Cryptographer().Encrypt("site-1", Key)];
@@ -82,7 +84,7 @@ namespace NPoint.Library.Tests
         public void LegacyJsonFileIsConvertedAndSavedAsMessagePack()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            File.WriteAllText(FilePath, "\uFEFF{ \"componentID\": \"component-1\", \"NPointComponentName\": \"Old\", // comment\n" +
+            File.WriteAllText(FilePath, "\uFEFF{ \"componentID\": \"component-1\", \"NPointComponentName\": \"Old\", \"SMTPServerPassword\": \"old-secret\", // comment\n" +
                 "\"NPointSettings\": { \"k\": { \"ID\": \"site-1\", \"SourceSiteID\": \"source-1\", " +
                 "\"WriteFolderSettings\": [ { \"FolderPath\": \"/out\", \"Session\": \"default\", \"AttachmentFolderSettings\": [ { \"SavingDataOptions\": 1 } ] } ] } }, }");
 
@@ -91,6 +93,7 @@ namespace NPoint.Library.Tests
             Assert.NotEqual((byte)'{', File.ReadAllBytes(FilePath)[0]);
             Assert.Equal("Old", read.NPointComponentName);
             Assert.Equal("component-1", read.ComponentID);
+            Assert.Equal("old-secret", read.SMTPServerPassword);
             NPointSettings site = read[new Cryptographer().Encrypt("site-1", Key)];
             Assert.Equal("source-1", site.SolnenoSettingsSourceSiteID);
             Assert.Equal(1, site.WriteFolderSettings[0].AttachmentFolderSettings[0].SavingDataOptions);

@@ -257,8 +257,7 @@ namespace NPointConfiguration
         private const string EncryptionKey = "ENCRYPTION_KEY_PLACEHOLDER";
 
         /// <summary>
-        /// Fields the JSON shape lacks, such as Environment and the SMTP password, stay at their
-        /// defaults in the result.
+        /// Fields the JSON shape lacks, such as Environment, stay at their defaults in the result.
         /// </summary>
         public static Solneno.NPoint.Configuration.NPointSettingsCollection ToCurrent(LegacyJsonSettingsCollection legacy)
         {
@@ -286,7 +285,8 @@ namespace NPointConfiguration
                 SMTPServerUser = Decrypt(legacy.SMTPServerUser),
                 SendEmailReport = legacy.SendEmailReport,
                 ErrorEmailRecipientList = Decrypt(legacy.ErrorEmailRecipientList),
-                NPointServiceUrl = Decrypt(legacy.NPointServiceUrl)
+                NPointServiceUrl = Decrypt(legacy.NPointServiceUrl),
+                SMTPServerPasswordEncrypted = Encrypt(Decrypt(legacy.SMTPServerPassword))
             };
 
             // The property setter encrypts the assigned value, so assign the decrypted legacy value.
@@ -595,13 +595,6 @@ namespace NPointConfiguration
                 if (legacy == null)
                 {
                     throw new InvalidOperationException("Legacy JSON content deserialized to null.");
-                }
-
-                // The converter does not carry the password over, so only this warning records
-                // that one existed.
-                if (!string.IsNullOrEmpty(legacy.SMTPServerPassword))
-                {
-                    _logger.Warn("The legacy configuration holds an SMTP password. The current settings model exposes no setter for it, so it has to be re-entered in NPointConfigurationManager.");
                 }
 
                 NPointSettingsCollection settings = LegacyJsonSettingsConverter.ToCurrent(legacy);

@@ -160,7 +160,7 @@ namespace NPoint.Reader
                     catch (ThreadInterruptedException)
                     {
                         error = "Thread interrupted in busy-wait file read, exiting sleep mode";
-                        return true;
+                        return false;
                     }
                 }
                 else
@@ -211,7 +211,7 @@ namespace NPoint.Reader
             if (File.Exists(newPath))
             {
                 TransactionFileLocalPath = newPath;
-                TransactionFile.FileName = newPath;
+                TransactionFile.FileName = Path.GetFileName(newPath);
             }
             else
             {

@@ -203,6 +203,17 @@ internal class NPointWriter : NPointModuleBase
             {
                 xdc = XmlDataContract.Load(xmlData);
             }
+            else if (inTransaction != null)
+            {
+                // Without its XML data a transaction can be neither routed nor given a status, so
+                // it is not processed and the fetch counts as a server error.
+                isError = true;
+                inTransaction = null;
+                error = $"NPointWriter received a transaction without XDC data from B2B. Remote site {site.SolnenoSettingsSourceSiteID}";
+                _logger.Error(error);
+                ReportError(OperationType.B2B, site.SolnenoSettingsSourceSiteID, error, "RequestSiteTransaction", String.Empty, site.SolnenoSettingsSourceSiteID, String.Empty, site.B2BServiceUrl, null);
+                return;
+            }
 
             // Reached on any successful call, including one that had nothing to fetch.
             ReportSuccess(OperationType.NetAmbassador, site.B2BServiceUrl, String.Empty);
@@ -539,7 +550,7 @@ internal class NPointWriter : NPointModuleBase
                             bw.Write(buffer);
                         }
                     }
-                    ReportSuccess(OperationType.ModuleError, Path.GetDirectoryName(transactionSaveDirectory), String.Empty);
+                    ReportSuccess(OperationType.ModuleError, transactionSaveDirectory, String.Empty);
                     // Returns without writing the original XML or the attachments.
                     return true;
                 }

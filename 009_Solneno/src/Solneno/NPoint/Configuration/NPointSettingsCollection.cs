@@ -216,7 +216,7 @@ namespace Solneno.NPoint.Configuration
             }
             set
             {
-                _encryptedSMTPPassword = string.Empty;
+                _encryptedSMTPPassword = value;
             }
         }
 
