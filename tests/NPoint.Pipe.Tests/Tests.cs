@@ -13,6 +13,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceModel;
+using System.Text;
 using System.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -85,7 +86,7 @@ namespace NPoint.Pipe.Tests
             Directory.Delete(_data, true);
         }
 
-        private void WriteSettings(bool read, bool write, string serviceUrl = "http://localhost:1/NPointService", string readerExePath = null)
+        private void WriteSettings(bool read, bool write, string serviceUrl = "http://localhost:1/NPointService", string readerExePath = null, bool registered = true)
         {
             NPointSettingsCollection settings = new NPointSettingsCollection
             {
@@ -94,7 +95,7 @@ namespace NPoint.Pipe.Tests
                 ConfigurationVersion = "1",
                 DaysToSaveBackup = 7,
                 NPointServiceUrl = serviceUrl,
-                Registered = true,
+                Registered = registered,
                 ReaderInterval = 60000,
                 WriterInterval = 60000,
                 ReaderExePath = readerExePath ?? Path.Combine(_install.Folder, "NPointReader"),
@@ -136,6 +137,8 @@ namespace NPoint.Pipe.Tests
             catch (InvalidOperationException) { return 0; }
         }
 
+        private System.Timers.Timer UpdateTimer => (System.Timers.Timer)Engine?.GetType().GetField("_updateTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Engine);
+
         private static bool Running(int pid) => File.Exists($"/proc/{pid}/stat") && !File.ReadAllText($"/proc/{pid}/stat").Contains(") Z ");
 
         private static void Until(Func<bool> condition, int seconds = 30)
@@ -155,6 +158,33 @@ namespace NPoint.Pipe.Tests
         {
             factory = new ChannelFactory<T>(new NetNamedPipeBinding { OpenTimeout = TimeSpan.FromSeconds(2) });
             return factory.CreateChannel(new EndpointAddress(address));
+        }
+
+        /// <summary>An NPoint service on a free loopback port whose calls the test answers with <see cref="Answer" />.</summary>
+        private static HttpListener NPointService(out string url)
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            HttpListener service = new HttpListener();
+            service.Prefixes.Add($"http://localhost:{port}/");
+            service.Start();
+            url = $"http://localhost:{port}/NPointService";
+            return service;
+        }
+
+        /// <summary>Waits for the next call of operation and answers it with result; returns the request's body.</summary>
+        private static string Answer(HttpListener service, string operation, string result)
+        {
+            var request = service.GetContextAsync();
+            Assert.True(request.Wait(TimeSpan.FromSeconds(30)));
+            string body = new StreamReader(request.Result.Request.InputStream).ReadToEnd();
+            request.Result.Response.ContentType = "text/xml; charset=utf-8";
+            request.Result.Response.OutputStream.Write(Encoding.UTF8.GetBytes("<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body>" +
+                $"<{operation}Response xmlns=\"http://tempuri.org/\">{result}</{operation}Response></s:Body></s:Envelope>"));
+            request.Result.Response.Close();
+            return body;
         }
 
         /// <summary>Starts both workers and waits until each has ended a pass and sleeps in its run loop.</summary>
@@ -210,6 +240,22 @@ namespace NPoint.Pipe.Tests
         }
 
         [Fact]
+        public void ARefreshWithAnUnreadableDataBinFailsAndARefreshAfterItIsMendedStartsTheWorkers()
+        {
+            StartBothAndWaitForTheWriter();
+            byte[] settings = File.ReadAllBytes(AppConfigSettings.ConfigFilePath);
+            File.WriteAllText(AppConfigSettings.ConfigFilePath, "not settings");
+            INPointManager manager = Client<INPointManager>("net.pipe://localhost/PipeTestsManager", out ChannelFactory<INPointManager> factory);
+
+            Assert.False(manager.RefreshService());
+            File.WriteAllBytes(AppConfigSettings.ConfigFilePath, settings);
+            Assert.True(manager.RefreshService());
+            factory.Close();
+
+            Assert.True(Running(Pid("_reader")) && Running(Pid("_writer")));
+        }
+
+        [Fact]
         public void UpdateNowOverThePipeAsksTheServiceForUpdateInstructions()
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
@@ -234,6 +280,35 @@ namespace NPoint.Pipe.Tests
             Assert.Contains("pipe-tests-component", body);
             request.Result.Response.StatusCode = 500;
             request.Result.Response.Close();
+        }
+
+        [Fact]
+        public void AfterAnUpdateCheckOverThePipeTheUpdateTimerRunsAgain()
+        {
+            using HttpListener service = NPointService(out string url);
+            WriteSettings(read: true, write: false, serviceUrl: url);
+            StartManager();
+            Until(() => UpdateTimer?.Enabled == true);
+
+            Assert.True(Client<INPointManager>("net.pipe://localhost/PipeTestsManager", out ChannelFactory<INPointManager> factory).UpdateNow());
+            factory.Close();
+            Answer(service, "GetUpdateInstructions", "<GetUpdateInstructionsResult />");
+
+            Until(() => UpdateTimer.Enabled);
+        }
+
+        [Fact]
+        public void ARegistrationTheServiceRefusesIsTriedAgain()
+        {
+            using HttpListener service = NPointService(out string url);
+            WriteSettings(read: true, write: false, serviceUrl: url, registered: false);
+            StartManager();
+
+            Assert.Contains("RegisterNPoint", Answer(service, "RegisterNPoint", "<RegisterNPointResult>false</RegisterNPointResult>"));
+            Assert.Contains("RegisterNPoint", Answer(service, "RegisterNPoint", "<RegisterNPointResult>true</RegisterNPointResult>"));
+
+            Until(() => Worker("_reader") != null);
+            Assert.True(NPointSettingsCollection.Read(AppConfigSettings.ConfigFilePath).Registered);
         }
 
         [Fact]

@@ -189,11 +189,12 @@ namespace Solneno.NPoint.Manager
             }
 
             //Get config
-            if (!GetConfiguration(out _config))
+            if (!GetConfiguration(out NPointSettingsCollection config))
             {
                 _managerLog.Error("Manager can't be refreshed");
                 return false;
             }
+            _config = config;
 
             //Start reader and writer processes
             _managerLog.Info("Restarting reader and writer");
@@ -220,7 +221,7 @@ namespace Solneno.NPoint.Manager
         public bool UpdateNow()
         {
             _updateTimer.Stop();
-            Thread handleUpdateThread = new Thread(RequestUpdateAndHandle);
+            Thread handleUpdateThread = new Thread(() => _updateTimer_Elapsed(null, null));
             handleUpdateThread.Start();
 
             return true;
@@ -343,7 +344,7 @@ namespace Solneno.NPoint.Manager
                 return false;
             }
 
-            return true;
+            return _config.Registered;
         }
 
         private void SetConfigRegistered()
@@ -358,7 +359,7 @@ namespace Solneno.NPoint.Manager
             {
                 string errorMessage = $"Failed setting config registered{Environment.NewLine}Error: {ex.Message}";
                 _managerLog.Error("Failed setting config registered", ex);
-                ReportError(OperationType.CleanUpOutgoingBackup, AppConfigSettings.ConfigFilePath, errorMessage, "SetConfigRegistered", ex);
+                ReportError(OperationType.RegisterNPoint, AppConfigSettings.ConfigFilePath, errorMessage, "SetConfigRegistered", ex);
             }
         }
 
@@ -448,6 +449,7 @@ namespace Solneno.NPoint.Manager
                 {
                     return false;
                 }
+                _reader = null;
             }
             else
             {
@@ -461,6 +463,7 @@ namespace Solneno.NPoint.Manager
                 {
                     return false;
                 }
+                _writer = null;
             }
             else
             {
@@ -500,6 +503,10 @@ namespace Solneno.NPoint.Manager
             {
                 _managerLog.Error("Failed shutting down module", ex);
                 return false;
+            }
+            finally
+            {
+                readerShutDownFactory.Abort();
             }
 
             _managerLog.Info("Module shutdown successful");
@@ -646,6 +653,7 @@ namespace Solneno.NPoint.Manager
             catch
             {
                 _managerLog.Info($"{processName} is down!! attempting restart...");
+                proc.Dispose();
                 if (!StartProcess(exePath, args, processName, out proc, ref error))
                 {
                     ShutDown();

@@ -87,6 +87,7 @@ namespace Solneno.NPoint.Manager
 
                 // Create manager engine
                 _manager = new ManagerEngine(this, config, emailEngine);
+                stoppingToken.Register(_manager.RequestShutDown);
 
                 // Start named pipe host AFTER manager is constructed so the ManagerEngine instance
                 // is passed directly to the service.
