@@ -145,9 +145,9 @@ namespace NPointConfigurationManager
         /// <summary>
         /// Loads the configuration into the form. It creates a blank file first if none exists,
         /// makes sure a component name is set, then fills the site combo box. Returns false when
-        /// the user gives up on creating the file or on naming the component; closing has already
-        /// been scheduled in that case. The reset menu item also calls it to discard in-memory
-        /// edits by re-reading the file.
+        /// the user gives up on creating the file or on naming the component, or the name cannot be
+        /// written; closing has already been scheduled in that case. The reset menu item also calls
+        /// it to discard in-memory edits by re-reading the file.
         /// </summary>
         private bool Initialize()
         {
@@ -215,7 +215,8 @@ namespace NPointConfigurationManager
 
             _logger.Info("Configuration file read successfully.");
 
-            // False here means the name dialog was dismissed and closing is already scheduled.
+            // False here means the name dialog was dismissed or the name could not be written, and
+            // closing is already scheduled.
             if (!SetComponentName())
             {
                 return false;
@@ -240,7 +241,8 @@ namespace NPointConfigurationManager
         /// whitespace answer schedules closing and returns false. A valid name clears Registered,
         /// fills a missing ComponentID with a new GUID and a missing ConfigurationVersion with a
         /// fixed default string. The file is then written at once, so these values persist even if
-        /// the user never presses save.
+        /// the user never presses save; a failed write is shown, schedules closing and returns
+        /// false.
         /// </summary>
         private bool SetComponentName()
         {
@@ -294,7 +296,16 @@ namespace NPointConfigurationManager
                     {
                         _logger.Error($"Failed writing configuration to path {ConfigFilePath}.", ex);
                         MessageBox.Show($"Failed writing configuration to path {ConfigFilePath}.{Environment.NewLine}{ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        Close();
+                        if (IsHandleCreated)
+                        {
+                            BeginInvoke(new Action(Close));
+                        }
+                        else
+                        {
+                            Load += (s, ev) => Close();
+                        }
+
+                        return false;
                     }
                 }
             }
@@ -439,9 +450,13 @@ namespace NPointConfigurationManager
                 {
                     SetNewSite();
                 }
+                else if (IsHandleCreated)
+                {
+                    BeginInvoke(new Action(Close));
+                }
                 else
                 {
-                    Close();
+                    Load += (s, ev) => Close();
                 }
             }
         }
@@ -492,9 +507,12 @@ namespace NPointConfigurationManager
                 }
 
                 // Copies the boxes into the site object only; the file is not written until an
-                // explicit save.
+                // explicit save. Saving a new site selects its renamed entry, so the site the user
+                // chose is selected again.
+                int selectedIndex = comboSitesList.SelectedIndex;
                 SaveCurrentSite(out sitesSettings);
                 AnyChangesInSite = false;
+                comboSitesList.SelectedIndex = selectedIndex;
             }
             else
             {
@@ -605,9 +623,8 @@ namespace NPointConfigurationManager
 
                 if (saveSite == DialogResult.Yes)
                 {
-                    if (SaveCurrentSite(out sitesSettings))
+                    if (SaveCurrentSite(out sitesSettings) && SaveConfigurationToFile())
                     {
-                        SaveConfigurationToFile();
                         AnyChanges = AnyChangesInSite = false;
                         DisableSaveButton();
                     }
@@ -761,9 +778,9 @@ namespace NPointConfigurationManager
 
         /// <summary>
         /// Writes the entire collection, every site included, to ConfigFilePath; a failure is
-        /// logged and rethrown to the caller.
+        /// logged, shown to the user and reported as false.
         /// </summary>
-        private void SaveConfigurationToFile()
+        private bool SaveConfigurationToFile()
         {
             _logger.Info($"Saving configuration to file: {ConfigFilePath}");
 
@@ -775,8 +792,11 @@ namespace NPointConfigurationManager
             catch (Exception ex)
             {
                 _logger.Error($"Failed saving configuration to file: {ConfigFilePath}", ex);
-                throw;
+                MessageBox.Show($"Failed writing configuration to path {ConfigFilePath}.{Environment.NewLine}{ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
+
+            return true;
         }
 
         /// <summary>
@@ -847,13 +867,12 @@ namespace NPointConfigurationManager
 
         /// <summary>
         /// Copies the shown site into memory and then writes the whole file; on validation failure
-        /// nothing is written and the button stays enabled.
+        /// nothing is written, and on either failure the button stays enabled.
         /// </summary>
         private void btnSaveSingleSite_Click(object sender, EventArgs e)
         {
-            if (SaveCurrentSite(out var currentSite))
+            if (SaveCurrentSite(out var currentSite) && SaveConfigurationToFile())
             {
-                SaveConfigurationToFile();
                 AnyChanges = AnyChangesInSite = false;
                 DisableSaveButton();
             }
@@ -943,7 +962,7 @@ namespace NPointConfigurationManager
         /// <summary>
         /// The button stays disabled for the whole call, so a second click cannot start another
         /// refresh. Yes saves through the save button handler, No skips saving, and either way the
-        /// refresh follows; Cancel re-enables the button and stops.
+        /// refresh follows; Cancel, or a save that fails, re-enables the button and stops.
         /// </summary>
         private void btnRefreshService_Click(object sender, EventArgs e)
         {
@@ -958,7 +977,8 @@ namespace NPointConfigurationManager
                     btnSaveSingleSite_Click(sender, e);
                 }
 
-                if (saveResult == DialogResult.Cancel)
+                // A save that failed leaves AnyChanges set and stops like Cancel.
+                if (saveResult == DialogResult.Cancel || (saveResult == DialogResult.Yes && AnyChanges))
                 {
                     btnRefreshService.Enabled = true;
                     return;
@@ -1077,13 +1097,14 @@ namespace NPointConfigurationManager
 
         /// <summary>
         /// Shared FormClosed handler for all child dialogs, and the sender must be a SettingsForm.
-        /// Its AnyChanges replaces AnyChangesInSite; each dialog received the current flag when it
-        /// was created. On changes the folder lists are reloaded from the collection so that
-        /// additions and edits appear, and the whole configuration is marked unsaved.
+        /// Its AnyChanges sets AnyChangesInSite but never clears it, so a dialog closed without
+        /// changes keeps the site's unsaved edits. On changes the folder lists are reloaded from
+        /// the collection so that additions and edits appear, and the whole configuration is
+        /// marked unsaved.
         /// </summary>
         private void BackFromChildForm(object sender, FormClosedEventArgs e)
         {
-            AnyChangesInSite = ((SettingsForm)sender).AnyChanges;
+            AnyChangesInSite = AnyChangesInSite || ((SettingsForm)sender).AnyChanges;
 
             if (AnyChangesInSite)
             {
@@ -1094,8 +1115,8 @@ namespace NPointConfigurationManager
         }
 
         /// <summary>
-        /// Cancelling FormClosing keeps the window open when the user picks Cancel or the shown
-        /// site fails validation.
+        /// Cancelling FormClosing keeps the window open when the user picks Cancel, the shown
+        /// site fails validation or the file cannot be written.
         /// </summary>
         private void MainConfigForm_FormClosing(object sender, FormClosingEventArgs e)
         {
@@ -1108,7 +1129,7 @@ namespace NPointConfigurationManager
         /// <summary>
         /// Returns whether the window may close. With unsaved changes, Cancel keeps it open and No
         /// closes without saving. Yes saves the shown site if it was edited, writes the file,
-        /// confirms, and asks the service to refresh before closing.
+        /// confirms, and asks the service to refresh before closing; a failed write keeps it open.
         /// </summary>
         private bool ExitFromApplication()
         {
@@ -1127,7 +1148,11 @@ namespace NPointConfigurationManager
                             return false;
                         }
 
-                        SaveConfigurationToFile();
+                        if (!SaveConfigurationToFile())
+                        {
+                            return false;
+                        }
+
                         AnyChanges = false;
                         MessageBox.Show("Configuration has been successfully saved.");
                         RefreshNPointService();
@@ -1311,7 +1336,7 @@ namespace NPointConfigurationManager
                 // unsaved new site; for that site only the list box entry is removed.
                 if (!string.IsNullOrEmpty(comboSitesList.Text))
                 {
-                    SetSiteDetailsByID();
+                    LoadImportExportLists();
                 }
                 else
                 {
@@ -1359,7 +1384,7 @@ namespace NPointConfigurationManager
 
                 if (!string.IsNullOrEmpty(comboSitesList.Text))
                 {
-                    SetSiteDetailsByID();
+                    LoadImportExportLists();
                 }
                 else
                 {
@@ -1515,10 +1540,12 @@ namespace NPointConfigurationManager
                     var managerServiceAddress = ConfigurationManager.AppSettings["ManagerServiceAddress"];
                     var prx = serverFactory.CreateChannel(new EndpointAddress(managerServiceAddress));
                     prx.UpdateNow();
+                    serverFactory.Close();
                     MessageBox.Show("Update process started on NPoint Manager");
                 }
                 catch (Exception ex)
                 {
+                    serverFactory.Abort();
                     MessageBox.Show($"Error trying to update nPoint software: {ex.Message}");
                 }
             }

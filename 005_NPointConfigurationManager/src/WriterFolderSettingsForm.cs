@@ -21,7 +21,7 @@ namespace NPointConfigurationManager
 {
     /// <summary>
     /// Derives from SettingsForm, which supplies the AnyChanges flag this form sets on save and on
-    /// attachment updates.
+    /// attachment updates and removals.
     /// </summary>
     public class WriterFolderSettingsForm : SettingsForm
     { 
@@ -63,8 +63,8 @@ namespace NPointConfigurationManager
         }      
         
         /// <summary>
-        /// Set by Add and cleared after a successful Update; decides whether Update creates a new
-        /// attachment entry or edits the selected one.
+        /// Set by Add and cleared by Cancel and after a successful Update; decides whether Update
+        /// creates a new attachment entry or edits the selected one.
         /// </summary>
         public bool IsNewAttFolder
         {
@@ -262,8 +262,9 @@ namespace NPointConfigurationManager
             else
             {
                 // Computed before the fields are copied, because isDirty compares the stored
-                // values with the controls and would find no difference afterwards.
-                AnyChanges = isDirty();
+                // values with the controls and would find no difference afterwards. A flag already
+                // set by attachment changes is kept, since isDirty cannot see them.
+                AnyChanges = AnyChanges || isDirty();
             }            
             WriteDataSettings.FolderPath = tbPath.Text;           
             WriteDataSettings.Encoding = comboFileEncoding.Text;             
@@ -335,8 +336,8 @@ namespace NPointConfigurationManager
                 // next to the settings object.
                 _attachFolders[lstAttachmentFolders.SelectedIndex].FolderPath = tbAttachmentPath.Text;
                 // Taken before the fields below are overwritten, or the comparison would always
-                // find them equal.
-                AnyChanges = isAttFolderDirty(currentSettings);
+                // find them equal; an earlier change stays flagged.
+                AnyChanges = AnyChanges || isAttFolderDirty(currentSettings);
             }
             currentSettings.FolderPath = tbAttachmentPath.Text;
             currentSettings.SavingDataOptions = (int)numSavingDataOptions.Value;
@@ -397,16 +398,17 @@ namespace NPointConfigurationManager
         }
 
         /// <summary>
-        /// After confirmation, removes the folder from both the settings list and the bound list so
-        /// the two stay in step. It then selects the first remaining row, or clears and disables
-        /// the whole editor, including Cancel, when none are left.
+        /// After confirmation, flags the change and removes the folder from both the settings list
+        /// and the bound list so the two stay in step. It then selects the first remaining row, or
+        /// clears and disables the whole editor, including Cancel, when none are left.
         /// </summary>
         private void btnRemove_Click(object sender, EventArgs e)
         {        
             if (lstAttachmentFolders.SelectedItem == null)
                 return;
-            if (MessageBox.Show(String.Format("Folder {0} is been chosen for deletion, are you sure?", lstAttachmentFolders.SelectedItem.ToString()), "", MessageBoxButtons.YesNo) == DialogResult.Yes)
+            if (MessageBox.Show(String.Format("Folder {0} is been chosen for deletion, are you sure?", lstAttachmentFolders.Text), "", MessageBoxButtons.YesNo) == DialogResult.Yes)
             {              
+                AnyChanges = true;
                 WriteAttachmentFolderSettings folder = ((AttachFolderListItem)lstAttachmentFolders.SelectedItem).FolderObject;
                 tmpWriteDataSettings.AttachmentFolderSettings.Remove(folder);
                 _attachFolders.Remove((AttachFolderListItem)lstAttachmentFolders.SelectedItem);
@@ -505,11 +507,12 @@ namespace NPointConfigurationManager
         }
 
         /// <summary>
-        /// Leaves add mode on screen: restores Add, Remove and the list box, then redraws the
-        /// editor from the current selection by calling the selection handler directly.
+        /// Leaves add mode: clears IsNewAttFolder, restores Add, Remove and the list box, then
+        /// redraws the editor from the current selection by calling the selection handler directly.
         /// </summary>
         private void btnCancelAttachmentUpdate_Click(object sender, EventArgs e)
         {
+            IsNewAttFolder = false;
             btnCancelAttachmentUpdate.Enabled = false;
             btnAdd.Enabled = true;
             btnRemove.Enabled = true;

@@ -53,11 +53,12 @@ namespace NorleRia
         {
             try
             {
-                var graphics = _splashPanel.CreateGraphics();
+                // The graphics and pens are disposed when the interrupt leaves this block.
+                using var graphics = _splashPanel.CreateGraphics();
                 int arch = 90;
                 int arcw = 60;
-                Pen pen = new Pen(_splashColor);
-                Pen pen2 = new Pen(_splashPanel.BackColor);
+                using Pen pen = new Pen(_splashColor);
+                using Pen pen2 = new Pen(_splashPanel.BackColor);
                 pen.Width = 10;
                 pen2.Width = 10;
                 // The measured size starts at the panel size, so the loop always shrinks the font
@@ -67,12 +68,16 @@ namespace NorleRia
                 Font tempFont = new Font(_parentForm.Font.FontFamily, _splashPanel.Width);
                 while (stringSize.Width > _splashPanel.Width - (_padding * 2))
                 {
+                    // The font being replaced is disposed at the end of each pass.
+                    using Font previousFont = tempFont;
                     tempFont = new Font(tempFont.FontFamily, tempFont.Size - 1);
                     stringSize = graphics.MeasureString(_displayText, tempFont);
                 }
 
                 // The text is centred using the regular-style measurement but drawn in bold.
-                graphics.DrawString(_displayText, new Font(tempFont, FontStyle.Bold), Brushes.Black, new PointF(_splashPanel.Width / 2 - stringSize.Width / 2,
+                using Font boldFont = new Font(tempFont, FontStyle.Bold);
+                tempFont.Dispose();
+                graphics.DrawString(_displayText, boldFont, Brushes.Black, new PointF(_splashPanel.Width / 2 - stringSize.Width / 2,
                       _splashPanel.Height / 2 - stringSize.Height / 2));
 
                 while (true)
@@ -128,6 +133,7 @@ namespace NorleRia
                 return;
             }
             _parentForm.Controls.Remove(_splashPanel);
+            _splashPanel.Dispose();
             // This pairs with the SuspendLayout call made when the panel was added.
             _parentForm.ResumeLayout();
             _parentForm.Enabled = true;

@@ -1,8 +1,8 @@
 /*
  * Tests of the settings tool through its own forms and helpers, run under Mono and Xvfb. The
  * handlers and rules are private, so they are reached by name; a handler that opens a modal box is
- * tested in the code under it. MainConfigForm reads the data.bin of this test folder's
- * NPointConfiguration, which each test writes first.
+ * tested in the code under it, or with the box answered through Answer. MainConfigForm reads the
+ * data.bin of this test folder's NPointConfiguration, which each test writes first.
  */
 using System;
 using System.Collections.Generic;
@@ -44,6 +44,28 @@ namespace NPointConfigurationManager.Tests
         private static T Control<T>(object form, string name)
         {
             return (T)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+        }
+
+        /// <summary>
+        /// Answers the modal boxes the code under test opens, in turn: a timer of the test's thread
+        /// ticks inside each box's modal loop, and each answer may fill its box before returning
+        /// the result that closes it.
+        /// </summary>
+        private static Timer Answer(params Func<Form, DialogResult>[] answers)
+        {
+            var answered = new List<Form>();
+            var timer = new Timer { Interval = 20 };
+            timer.Tick += (s, e) =>
+            {
+                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && !answered.Contains(f));
+                if (box != null && answered.Count < answers.Length)
+                {
+                    answered.Add(box);
+                    box.DialogResult = answers[answered.Count - 1](box);
+                }
+            };
+            timer.Start();
+            return timer;
         }
 
         private static NPointSettings Site(string company, string sourceId)
@@ -114,6 +136,133 @@ namespace NPointConfigurationManager.Tests
                 Assert.Equal("SRC-42", site.SolnenoSettingsSourceSiteID);
                 Assert.Same(site, saved[UtilMethods.GetEncryptedValue(newSiteId)]);
                 Assert.False(form.AnyChanges);
+            }
+        }
+
+        [Fact]
+        public void RemovingAnImportOrExportFolderKeepsTheUnsavedFieldEdits()
+        {
+            var site = Site("Existing company", "SRC-1");
+            site.WriteFolderSettings.Add(new WriteDataFolderSettings { FolderPath = _folder, Session = "default" });
+            site.ReadFolderSettings.Add(new ReadDataFolderSettings { FolderPath = _folder });
+            WriteInstalledDataBin(site);
+            using (var form = new MainConfigForm())
+            {
+                Control<TextBox>(form, "tbComponentName").Text = "edited account";
+                Control<ListBox>(form, "lstImportSettings").SelectedIndex = 0;
+                using (Answer(_ => DialogResult.Yes))
+                {
+                    Call(form, "btnRemoveImportFolder_Click", null, EventArgs.Empty);
+                }
+                Assert.Empty(form.SettingsCollection[form.CurrentSiteIDEncrypt].WriteFolderSettings);
+                Assert.Equal("edited account", Control<TextBox>(form, "tbComponentName").Text);
+
+                Control<TextBox>(form, "tbCompanyName").Text = "Edited company";
+                Control<ListBox>(form, "lstExportSettings").SelectedIndex = 0;
+                using (Answer(_ => DialogResult.Yes))
+                {
+                    Call(form, "btnRemoveExportFolder_Click", null, EventArgs.Empty);
+                }
+                Assert.Empty(form.SettingsCollection[form.CurrentSiteIDEncrypt].ReadFolderSettings);
+                Assert.Equal("Edited company", Control<TextBox>(form, "tbCompanyName").Text);
+                Assert.Equal("edited account", Control<TextBox>(form, "tbComponentName").Text);
+            }
+        }
+
+        [Fact]
+        public void ChoosingAnotherSiteLoadsItWhetherTheSiteLeftIsNewOrEditedInADialog()
+        {
+            var site = Site("Existing company", "SRC-1");
+            site.ReadFolderSettings.Add(new ReadDataFolderSettings { FolderPath = _folder });
+            WriteInstalledDataBin(site);
+            using (var form = new MainConfigForm())
+            {
+                var sites = Control<ComboBox>(form, "comboSitesList");
+                Call(form, "SetNewSite");
+                Control<TextBox>(form, "tbCompanyName").Text = "New company";
+                Control<TextBox>(form, "tbComponentName").Text = "new account";
+                Control<TextBox>(form, "tbSourceID").Text = "SRC-42";
+                Control<TextBox>(form, "tbB2BServiceURL").Text = "http://localhost:5001/B2B";
+                sites.SelectedIndex = 0;
+                Assert.Equal(site.NPointSettingsID, form.CurrentSiteID);
+                Assert.Equal("Existing company", Control<TextBox>(form, "tbCompanyName").Text);
+                Assert.Contains(form.SettingsCollection.NPointSettings.Values, s => s.CompanyName == "New company");
+
+                // A folder dialog closed without changes must not clear the site's own edits.
+                Control<TextBox>(form, "tbCompanyName").Text = "Edited company";
+                var current = form.SettingsCollection[form.CurrentSiteIDEncrypt];
+                using (var dialog = new ReaderFolderSettingsForm(form.AnyChangesInSite, form.CurrentSiteID, form.SettingsCollection, current.ReadFolderSettings, current.ReadFolderSettings[0]))
+                {
+                    Call(form, "BackFromChildForm", dialog, null);
+                }
+                sites.SelectedIndex = 1;
+                Assert.Equal("Edited company", current.CompanyName);
+                Assert.Equal("New company", Control<TextBox>(form, "tbCompanyName").Text);
+            }
+        }
+
+        [Fact]
+        public void StartupThatEndsTheProgramClosesTheWindowOnlyOnceItLoads()
+        {
+            // No sites, and the user declines to create one.
+            Directory.CreateDirectory(Path.GetDirectoryName(NPointPaths.ConfigFilePath));
+            new NPointSettingsCollection { NPointComponentName = "Test component", Environment = "dev", NPointServiceUrl = "http://localhost:5001/NPointService" }.Create(NPointPaths.ConfigFilePath);
+            MainConfigForm form;
+            using (Answer(_ => DialogResult.Cancel))
+            {
+                form = new MainConfigForm();
+            }
+            Assert.False(form.IsDisposed);
+            form.Show();
+            Assert.True(form.IsDisposed);
+
+            // A component named at the first start, whose file then cannot be written.
+            var collection = WriteInstalledDataBin(Site("Existing company", "SRC-1"));
+            collection.NPointComponentName = null;
+            collection.Create(NPointPaths.ConfigFilePath);
+            try
+            {
+                using (Answer(box =>
+                {
+                    Control<TextBox>(box, "tbComponentName").Text = "Named component";
+                    File.Delete(NPointPaths.ConfigFilePath);
+                    Directory.CreateDirectory(NPointPaths.ConfigFilePath);
+                    return DialogResult.OK;
+                }, _ => DialogResult.OK))
+                {
+                    form = new MainConfigForm();
+                }
+                Assert.False(form.IsDisposed);
+                Assert.Equal("", form.CurrentSiteID);
+                form.Show();
+                Assert.True(form.IsDisposed);
+            }
+            finally
+            {
+                Directory.Delete(NPointPaths.ConfigFilePath);
+            }
+        }
+
+        [Fact]
+        public void AFailedWriteOfTheSettingsFileIsShownAndLeavesTheChangesUnsaved()
+        {
+            WriteInstalledDataBin(Site("Existing company", "SRC-1"));
+            using (var form = new MainConfigForm())
+            {
+                // A folder stands where the file should go, so writing it fails.
+                form.ConfigFilePath = _folder;
+                Control<TextBox>(form, "tbCompanyName").Text = "Edited company";
+                using (Answer(_ => DialogResult.OK))
+                {
+                    Call(form, "btnSaveSingleSite_Click", null, EventArgs.Empty);
+                }
+                Assert.True(form.AnyChanges);
+
+                using (Answer(_ => DialogResult.Yes, _ => DialogResult.OK))
+                {
+                    Assert.False((bool)Call(form, "ExitFromApplication"));
+                }
+                Assert.True(form.AnyChanges);
             }
         }
 
@@ -251,6 +400,69 @@ namespace NPointConfigurationManager.Tests
             {
                 var args = new object[] { string.Empty };
                 Assert.True((bool)Call(form, "IsWriteFolderSettingsValid", args));
+            }
+        }
+
+        [Fact]
+        public void ReadFolderAttachmentUpdatesAfterCancelEditTheSelectedEntryAndKeepTheChangeFlag()
+        {
+            var collection = new NPointSettingsCollection();
+            var site = Site("Company", "SRC-1");
+            collection.NPointSettings.Add(site.IDEncrypted, site);
+            string attachments = Directory.CreateDirectory(Path.Combine(_folder, "attachments")).FullName;
+            var folder = new ReadDataFolderSettings { FolderPath = _folder, Session = "", TransactionType = "ORDERS", FileTypeToRead = "*.xml", Encoding = "utf-8" };
+            folder.AttachmentFolderSettings.Add(new ReadAttachmentFolderSettings { FolderPath = attachments, FileTypeToRead = "*.pdf", Encoding = "utf-8" });
+            site.ReadFolderSettings.Add(folder);
+            using (var form = new ReaderFolderSettingsForm(false, site.NPointSettingsID, collection, site.ReadFolderSettings, folder))
+            {
+                Call(form, "btnAdd_Click", null, EventArgs.Empty);
+                Call(form, "btnCancelAttachmentUpdate_Click", null, EventArgs.Empty);
+                Control<TextBox>(form, "tbAttachmentFileType").Text = "*.txt";
+                Call(form, "btnUpdateAttFolder_Click", null, EventArgs.Empty);
+                Assert.Equal("*.txt", Assert.Single(folder.AttachmentFolderSettings).FileTypeToRead);
+
+                Call(form, "btnAdd_Click", null, EventArgs.Empty);
+                Control<TextBox>(form, "tbAttachmentPath").Text = _folder;
+                Control<TextBox>(form, "tbAttachmentFileType").Text = "*.pdf";
+                Call(form, "btnUpdateAttFolder_Click", null, EventArgs.Empty);
+                Control<ListBox>(form, "lstAttachmentFolders").SelectedIndex = 0;
+                Call(form, "btnUpdateAttFolder_Click", null, EventArgs.Empty);
+                Assert.True(form.AnyChanges);
+
+                Call(form, "btnSaveReaderSettings_Click", null, EventArgs.Empty);
+                Assert.True(form.AnyChanges);
+                Assert.Equal(2, folder.AttachmentFolderSettings.Count);
+            }
+        }
+
+        [Fact]
+        public void WriteFolderAttachmentUpdatesAfterCancelEditTheSelectedEntryAndKeepTheChangeFlag()
+        {
+            var collection = new NPointSettingsCollection();
+            var site = Site("Company", "SRC-1");
+            collection.NPointSettings.Add(site.IDEncrypted, site);
+            string attachments = Directory.CreateDirectory(Path.Combine(_folder, "attachments")).FullName;
+            var folder = new WriteDataFolderSettings { FolderPath = _folder, Session = "default", TransactionType = "ORDERS", Encoding = "utf-8" };
+            folder.AttachmentFolderSettings.Add(new WriteAttachmentFolderSettings { FolderPath = attachments, SavingDataOptions = 1, Encoding = "utf-8" });
+            site.WriteFolderSettings.Add(folder);
+            using (var form = new WriterFolderSettingsForm(false, site.NPointSettingsID, collection, site.WriteFolderSettings, folder))
+            {
+                Call(form, "btnAdd_Click", null, EventArgs.Empty);
+                Call(form, "btnCancelAttachmentUpdate_Click", null, EventArgs.Empty);
+                Control<NumericUpDown>(form, "numSavingDataOptions").Value = 2;
+                Call(form, "btnUpdateAttFolder_Click", null, EventArgs.Empty);
+                Assert.Equal(2, Assert.Single(folder.AttachmentFolderSettings).SavingDataOptions);
+
+                Call(form, "btnAdd_Click", null, EventArgs.Empty);
+                Control<TextBox>(form, "tbAttachmentPath").Text = _folder;
+                Call(form, "btnUpdateAttFolder_Click", null, EventArgs.Empty);
+                Control<ListBox>(form, "lstAttachmentFolders").SelectedIndex = 0;
+                Call(form, "btnUpdateAttFolder_Click", null, EventArgs.Empty);
+                Assert.True(form.AnyChanges);
+
+                Call(form, "btnSaveWriterSettings_Click", null, EventArgs.Empty);
+                Assert.True(form.AnyChanges);
+                Assert.Equal(2, folder.AttachmentFolderSettings.Count);
             }
         }
 
