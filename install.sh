@@ -7,7 +7,7 @@ cd "$(dirname "$0")"
 DIR="$(realpath -m "${1:-install}")"
 mkdir -p "$DIR/NPointConfiguration" "$DIR/logs"
 
-for project in 010_Solneno/NPointManager.csproj 003_NPoint/NPointReader.csproj 007_NPoint/NPointWriter.csproj \
+for project in Solneno.NPoint.Manager/NPointManager.csproj NPoint.Reader/NPointReader.csproj NPoint.Writer/NPointWriter.csproj \
                stubs/NPointUpdater/NPointUpdater.csproj; do
     dotnet publish "$project" -c Release -o "$DIR" -nologo -v q
 done
@@ -20,7 +20,7 @@ done
 
 # The Config Manager (net48, run with Mono) in DIR/ConfigurationManager/; its NPointConfiguration
 # and logs are links to DIR's, so it edits the same data.bin and logs into the same folder.
-dotnet publish 005_NPointConfigurationManager/NPointConfigurationManager.csproj -c Release -o "$DIR/ConfigurationManager" -nologo -v q
+dotnet publish NPointConfigurationManager/NPointConfigurationManager.csproj -c Release -o "$DIR/ConfigurationManager" -nologo -v q
 ln -sfn "$DIR/NPointConfiguration" "$DIR/ConfigurationManager/NPointConfiguration"
 ln -sfn "$DIR/logs" "$DIR/ConfigurationManager/logs"
 # Its About box reads the versions of NPointManager.exe, NPointReader.exe and NPointWriter.exe beside it.
