@@ -481,8 +481,8 @@ namespace Solneno.NPoint.Configuration
                 // that is also absent the dictionary indexer throws KeyNotFoundException.
                 if (!NPointSettings.ContainsKey(ID)  )
                 {
-                    string encryptedId = new Cryptographer().Decrypt(ID, EncryptionKey);
-                    return NPointSettings[encryptedId];
+                    string decryptedId = new Cryptographer().Decrypt(ID, EncryptionKey);
+                    return NPointSettings[decryptedId];
                 }                
                 else
                 {

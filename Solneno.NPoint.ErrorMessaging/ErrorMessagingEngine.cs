@@ -150,10 +150,9 @@ namespace Solneno.NPoint.ErrorMessaging {
                         if (pair.Value.Key <= DateTime.Now)
                         {
                             string error = string.Empty;
-                            KeyValuePair<NPointErrorMessage, KeyValuePair<DateTime, bool>> kvp = (KeyValuePair<NPointErrorMessage, KeyValuePair<DateTime, bool>>)pair;
                             // The flag is set only when the send succeeded, so a failed send is
                             // retried on the next tick; the send error text is discarded.
-                            if (SendEmail(string.Format("{0} error in NPoint component {1} (ID {2})", kvp.Key.OperationType.ToString(), _nPointComponentName, _nPointComponentID), kvp.Key.Message, ref error))
+                            if (SendEmail(string.Format("{0} error in NPoint component {1} (ID {2})", pair.Key.OperationType.ToString(), _nPointComponentName, _nPointComponentID), pair.Key.Message, ref error))
                                 _errorOperations[pair.Key] = new KeyValuePair<DateTime, Boolean>(pair.Value.Key, true);
                         }
                     }

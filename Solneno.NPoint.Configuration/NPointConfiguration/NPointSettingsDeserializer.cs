@@ -546,17 +546,17 @@ namespace NPointConfiguration
                 // BinaryFormatter is disabled by default on .NET 8, so its support switch is
                 // turned on before the formatter is created.
                 AppContext.SetSwitch("System.Runtime.Serialization.EnableUnsafeBinaryFormatterSerialization", true);
-                System.Runtime.Serialization.Formatters.Binary.BinaryFormatter SettingsSaver = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                 // The binder limits the stream to the settings types and maps their names onto
                 // this assembly.
-                SettingsSaver.Binder = new NPointSettingsSerializationBinder();
+                formatter.Binder = new NPointSettingsSerializationBinder();
 
                 NPointSettingsCollection deserialized;
                 using (MemoryStream ms = new MemoryStream(fileBytes))
                 {
                     // A stream whose root is another type fails this cast; the exception is caught
                     // below and wrapped like any other.
-                    deserialized = (NPointSettingsCollection)SettingsSaver.Deserialize(ms);
+                    deserialized = (NPointSettingsCollection)formatter.Deserialize(ms);
                 }
 
                 _logger.Info("BinaryFormatter deserialization success. Re-saving as MessagePack...");
