@@ -35,8 +35,8 @@ namespace NPoint.Reader
             _logger = LogManager.GetLogger("ReaderLog");
             _logger.Info("Initializing reader...");
 
-            _backupFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Transaction backup");
-            _badTransactionFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Bad Transaction");
+            _backupFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), TransactionBackupFolder);
+            _badTransactionFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), BadTransactionFolder);
 
             _requiredRights = FileSystemRights.Read;
         }
@@ -209,8 +209,8 @@ namespace NPoint.Reader
         private void SendTransactionWithRetry(NPointOutputItem outItem, NPointSettings site)
         {
             bool success, exception;
-            int firstRetries = 0;
-            int secondRetries = 0;
+            int failRetries = 0;
+            int exceptionRetries = 0;
 
             do
             {
@@ -219,8 +219,8 @@ namespace NPoint.Reader
                 // with a failure, so the exception interval is used for the wait.
                 if (exception)
                 {
-                    secondRetries++;
-                    if (secondRetries >= AppConfigSettings.SendFailResendAttempts)
+                    exceptionRetries++;
+                    if (exceptionRetries >= AppConfigSettings.SendFailResendAttempts)
                     {
                         MoveToBadTransaction(outItem);
                         return;
@@ -235,8 +235,8 @@ namespace NPoint.Reader
 
                 if (!success)
                 {
-                    firstRetries++;
-                    if (firstRetries >= AppConfigSettings.SendFailResendAttempts)
+                    failRetries++;
+                    if (failRetries >= AppConfigSettings.SendFailResendAttempts)
                     {
                         MoveToBadTransaction(outItem);
                         return;
@@ -245,7 +245,7 @@ namespace NPoint.Reader
                     _logger.Info($"Will sleep for {TimeSpan.FromMilliseconds(AppConfigSettings.SendFailResendInterval).ToString("c")} and retry");
                     SleepWaitInterrupt(AppConfigSettings.SendFailResendInterval);
                     if (_shutDown) { return; }
-                    _logger.Info($"Retry no. {firstRetries}");
+                    _logger.Info($"Retry no. {failRetries}");
                     continue;
                 }
 
@@ -265,9 +265,9 @@ namespace NPoint.Reader
             string serverResponse = string.Empty;
             using (B2BHttpClient wsClient = new B2BHttpClient(b2bUrl,
                 null,
-                ReadInt("B2B chunk size bytes", 4194304),
-                ReadLong("B2B chunk threshold bytes", 10485760L),
-                ReadLong("B2B streaming max received message size bytes", 104857600L)))
+                ReadInt("B2B chunk size bytes", B2BHttpClient.DefaultChunkSize),
+                ReadLong("B2B chunk threshold bytes", B2BHttpClient.DefaultChunkThreshold),
+                ReadLong("B2B streaming max received message size bytes", B2BHttpClient.DefaultStreamingMaxReceivedMessageSize)))
             {
                 try
                 {
@@ -309,17 +309,17 @@ namespace NPoint.Reader
             string folder = Path.Combine(_backupFolder, DateTime.Now.ToString("yyyy-MM-dd"));
             // The {0} format leaves the original file name unchanged, for the transaction file and
             // the attachments alike.
-            string attachmentFileNameFormat = "{0}";
+            string fileNameFormat = "{0}";
 
             if (!EnsureDirectory(folder, site, outItem)) { return; }
 
             //Move Transaction
-            string targetTransactionFileName = MakeCopyFileName(Path.Combine(folder, string.Format(attachmentFileNameFormat, Path.GetFileName(outItem.TransactionFileLocalPath))));
+            string targetTransactionFileName = MakeCopyFileName(Path.Combine(folder, string.Format(fileNameFormat, Path.GetFileName(outItem.TransactionFileLocalPath))));
 
             if (!MoveTransactionFile(outItem, targetTransactionFileName, folder, "backup", site)) { return; }
 
             //Move Attachments
-            MoveTransactionAttachmentFiles(outItem, folder, attachmentFileNameFormat, site);
+            MoveTransactionAttachmentFiles(outItem, folder, fileNameFormat, site);
         }
 
         /// <summary>
@@ -329,17 +329,17 @@ namespace NPoint.Reader
         private void MoveToBadTransaction(NPointOutputItem outItem)
         {
             NPointSettings site = _settings[outItem.LocalSiteIDEncrypted];
-            string attachmentFileNameFormat = "{0}";
+            string fileNameFormat = "{0}";
 
             if (!EnsureDirectory(_badTransactionFolder, site, outItem)) { return; }
 
             //Move Transaction
-            string targetTransactionFileName = MakeCopyFileName(Path.Combine(_badTransactionFolder, string.Format(attachmentFileNameFormat, Path.GetFileName(outItem.TransactionFileLocalPath))));
+            string targetTransactionFileName = MakeCopyFileName(Path.Combine(_badTransactionFolder, string.Format(fileNameFormat, Path.GetFileName(outItem.TransactionFileLocalPath))));
 
             if (!MoveTransactionFile(outItem, targetTransactionFileName, _badTransactionFolder, "bad transaction", site)) { return; }
 
             //Move Attachments
-            MoveTransactionAttachmentFiles(outItem, _badTransactionFolder, attachmentFileNameFormat, site);
+            MoveTransactionAttachmentFiles(outItem, _badTransactionFolder, fileNameFormat, site);
         }
 
         /// <summary>

@@ -74,7 +74,7 @@ namespace NPoint.Reader
         private static bool SendErrorToB2B(string url, string sourceID, string targetID, string transactionID, string componentName, string errorXml)
         {
             string response = string.Empty;
-            using (B2BHttpClient client = new B2BHttpClient(url, null, 4194304, 10485760L, 104857600L))
+            using (B2BHttpClient client = new B2BHttpClient(url, null, B2BHttpClient.DefaultChunkSize, B2BHttpClient.DefaultChunkThreshold, B2BHttpClient.DefaultStreamingMaxReceivedMessageSize))
             {
                 return client.SetError(sourceID, targetID, transactionID, componentName, errorXml, ref response);
             }

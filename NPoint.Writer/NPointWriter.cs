@@ -71,7 +71,7 @@ internal class NPointWriter : NPointModuleBase
 
         _logger.Info("Initializing writer...");
         // GetDirectoryName of the assembly location gives the executable's folder.
-        _badTransactionFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Bad Transaction");
+        _badTransactionFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), BadTransactionFolder);
         // Write is the only file-system right this module needs, because it only creates files.
         _requiredRights = FileSystemRights.Write;
     }
@@ -134,7 +134,7 @@ internal class NPointWriter : NPointModuleBase
     /// </summary>
     private void HandleTransaction(NPointSettings site, out RemoteFileInfo inTransaction, ref bool retry, ref int getTransactionRetries)
     {
-        using (B2BHttpClient b2bClient = new B2BHttpClient(site.B2BServiceUrl, null, 4194304, 10485760L, 104857600L))
+        using (B2BHttpClient b2bClient = new B2BHttpClient(site.B2BServiceUrl, null, B2BHttpClient.DefaultChunkSize, B2BHttpClient.DefaultChunkThreshold, B2BHttpClient.DefaultStreamingMaxReceivedMessageSize))
         {
             RequestSiteTransaction(site, b2bClient, out inTransaction, out RemoteFileInfo[] inAttachments, out XmlDataContract xdc, out bool GetTransactionError, out bool GetTransactionException);
             // A server-reported failure and a thrown exception are treated alike here and count

@@ -63,7 +63,7 @@ class Program
                                                           // it sends to the service and returns the result of
                                                           // SetError; the err text is discarded.
                                                           string err = String.Empty;
-                                                          using (var b2bClient = new B2BHttpClient(url, null, 4194304, 10485760L, 104857600L))
+                                                          using (var b2bClient = new B2BHttpClient(url, null, B2BHttpClient.DefaultChunkSize, B2BHttpClient.DefaultChunkThreshold, B2BHttpClient.DefaultStreamingMaxReceivedMessageSize))
                                                           {
                                                               return b2bClient.SetError(srcId, tgtId, txId, compName, errXml, ref err);
                                                           }

@@ -750,8 +750,7 @@ namespace NPoint.Communication
             try
             {
                 svc = CreateNPointServiceChannel();
-                var result = svc.GetUpdateInstructions(siteID);
-                return result;
+                return svc.GetUpdateInstructions(siteID);
             }
             finally
             {

@@ -152,8 +152,7 @@ namespace NPoint.ModuleInterface
                     try
                     {
                         TimeSpan _processTimeSpan = TimeSpan.FromMilliseconds(_processInterval);
-                        string _sleepLog = string.Format("Processing ended, will now sleep for {0}", _processTimeSpan.ToString("c"));
-                        _logger.Info(_sleepLog);
+                        _logger.Info(string.Format("Processing ended, will now sleep for {0}", _processTimeSpan.ToString("c")));
                         Thread.Sleep(_processInterval);
                     }
                     catch (ThreadInterruptedException)
@@ -234,7 +233,7 @@ namespace NPoint.ModuleInterface
             // The element names stay as these short tags. d holds the local time formatted with
             // the current culture, and et holds the ErrorType name. XElement escapes the text
             // values, so messages containing < or & stay well-formed.
-            string _errXml = new XElement("e",
+            return new XElement("e",
                                     new XElement("d", DateTime.Now.ToString()),
                                     new XElement("et", errType.ToString()),
                                     new XElement("es",
@@ -247,8 +246,6 @@ namespace NPoint.ModuleInterface
                                         new XElement("exst", exceptionStack)
                                         )
                                     ).ToString();
-
-            return _errXml;
         }
 
         /// <summary>
