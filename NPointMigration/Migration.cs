@@ -51,7 +51,7 @@ internal static class MigrationEngine
     /// Bounds every service wait, including StartManagerService's wait for Running; when a wait
     /// runs past it, WaitForStatus throws and the helper's catch block handles it.
     /// </summary>
-    private static readonly TimeSpan OldServiceStopTimeout = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan ServiceWaitTimeout = TimeSpan.FromSeconds(30);
     /// <summary>
     /// Base folder for DataBinPath and SentinelPath: the staging root during Run and the install
     /// root during FinalizeMigration. It stays empty until one of them runs, which leaves both
@@ -390,7 +390,7 @@ internal static class MigrationEngine
 
             _log.Info($"Stopping service '{ManagerServiceName}' before replacing data.bin...");
             controller.Stop();
-            controller.WaitForStatus(ServiceControllerStatus.Stopped, OldServiceStopTimeout);
+            controller.WaitForStatus(ServiceControllerStatus.Stopped, ServiceWaitTimeout);
             _log.Info($"Service '{ManagerServiceName}' stopped.");
             return true;
         }
@@ -418,7 +418,7 @@ internal static class MigrationEngine
 
             _log.Info($"Starting service '{ManagerServiceName}'...");
             controller.Start();
-            controller.WaitForStatus(ServiceControllerStatus.Running, OldServiceStopTimeout);
+            controller.WaitForStatus(ServiceControllerStatus.Running, ServiceWaitTimeout);
             _log.Info($"Service '{ManagerServiceName}' started.");
         }
         catch (Exception ex)
@@ -515,14 +515,14 @@ internal static class MigrationEngine
     {
         try
         {
-            using RegistryKey? keys = hive.OpenSubKey(path);
-            if (keys is null)
+            using RegistryKey? uninstallKey = hive.OpenSubKey(path);
+            if (uninstallKey is null)
             {
                 return null;
             }
-            foreach (string sub in keys.GetSubKeyNames())
+            foreach (string sub in uninstallKey.GetSubKeyNames())
             {
-                MsiInstallInfo? info = TryReadMsiInfoByDisplayName(keys, sub, displayName, allowServicePathFallback);
+                MsiInstallInfo? info = TryReadMsiInfoByDisplayName(uninstallKey, sub, displayName, allowServicePathFallback);
                 if (info is not null)
                 {
                     return info;
@@ -752,7 +752,7 @@ internal static class MigrationEngine
 
             _log.Info($"Stopping service '{OldServiceName}'...");
             controller.Stop();
-            controller.WaitForStatus(ServiceControllerStatus.Stopped, OldServiceStopTimeout);
+            controller.WaitForStatus(ServiceControllerStatus.Stopped, ServiceWaitTimeout);
             _log.Info($"Service '{OldServiceName}' stopped successfully.");
         }
         catch (Exception ex)
@@ -785,7 +785,7 @@ internal static class MigrationEngine
 
             _log.Info($"Stopping service '{LegacyServiceName}'...");
             controller.Stop();
-            controller.WaitForStatus(ServiceControllerStatus.Stopped, OldServiceStopTimeout);
+            controller.WaitForStatus(ServiceControllerStatus.Stopped, ServiceWaitTimeout);
             _log.Info($"Service '{LegacyServiceName}' stopped successfully.");
         }
         catch (Exception ex)
@@ -879,14 +879,14 @@ internal static class MigrationEngine
     {
         try
         {
-            using RegistryKey? keys = hive.OpenSubKey(path);
-            if (keys is null) return;
+            using RegistryKey? uninstallKey = hive.OpenSubKey(path);
+            if (uninstallKey is null) return;
 
-            foreach (string sub in keys.GetSubKeyNames())
+            foreach (string sub in uninstallKey.GetSubKeyNames())
             {
                 try
                 {
-                    using RegistryKey? subKey = keys.OpenSubKey(sub);
+                    using RegistryKey? subKey = uninstallKey.OpenSubKey(sub);
                     if (subKey is null) continue;
 
                     string? dispName = subKey.GetValue("DisplayName") as string;

@@ -241,10 +241,10 @@ namespace Solneno.NPoint.Manager
             }
             catch (Exception ex)
             {
-                const string errorParameter = "GetConfiguration";
+                const string methodName = "GetConfiguration";
                 config = null;
                 _managerLog.Error("Failed getting configuration", ex);
-                ReportError(OperationType.GetConfiguration, AppConfigSettings.ConfigFilePath, "Failed getting NPoint configuration", errorParameter, ex);
+                ReportError(OperationType.GetConfiguration, AppConfigSettings.ConfigFilePath, "Failed getting NPoint configuration", methodName, ex);
                 return false;
             }
 
@@ -317,7 +317,7 @@ namespace Solneno.NPoint.Manager
 
             try
             {
-                using (B2BHttpClient client = new B2BHttpClient(_config.NPointServiceUrl, _config.NPointServiceUrl, 4194304, 10485760L, 104857600L))
+                using (B2BHttpClient client = new B2BHttpClient(_config.NPointServiceUrl, _config.NPointServiceUrl, B2BHttpClient.DefaultChunkSize, B2BHttpClient.DefaultChunkThreshold, B2BHttpClient.DefaultStreamingMaxReceivedMessageSize))
                 {
                     _managerLog.Info($"Registering with URL {_config.NPointServiceUrl}");
                     if (!client.RegisterNPoint(_config.NPointComponentName, _config.ComponentID, registeredComponents.ToArray(), _productVersion, _config.ConfigurationVersion))
@@ -480,14 +480,14 @@ namespace Solneno.NPoint.Manager
             binding.ReceiveTimeout = AppConfigSettings.NamedPipeReceiveTimeout;
             binding.OpenTimeout = AppConfigSettings.NamedPipeOpenTimeout;
             binding.CloseTimeout = AppConfigSettings.NamedPipeCloseTimeout;
-            ChannelFactory<global::NPoint.ModuleInterface.INPointModule> readerShutDownFactory = new ChannelFactory<global::NPoint.ModuleInterface.INPointModule>(binding);
+            ChannelFactory<global::NPoint.ModuleInterface.INPointModule> moduleChannelFactory = new ChannelFactory<global::NPoint.ModuleInterface.INPointModule>(binding);
 
             try
             {
-                global::NPoint.ModuleInterface.INPointModule readerShutDown = readerShutDownFactory.CreateChannel(new EndpointAddress(moduleAddress));
+                global::NPoint.ModuleInterface.INPointModule module = moduleChannelFactory.CreateChannel(new EndpointAddress(moduleAddress));
 
                 _managerLog.Info("Calling shut down method on module");
-                readerShutDown.ShutDown();
+                module.ShutDown();
 
                 _managerLog.Info("Waiting for module to exit");
                 if (!moduleProcess.WaitForExit(Convert.ToInt32(new TimeSpan(0, 10, 0).TotalMilliseconds)))
@@ -506,7 +506,7 @@ namespace Solneno.NPoint.Manager
             }
             finally
             {
-                readerShutDownFactory.Abort();
+                moduleChannelFactory.Abort();
             }
 
             _managerLog.Info("Module shutdown successful");
@@ -517,11 +517,11 @@ namespace Solneno.NPoint.Manager
         {
             _managerLog.Info("Initializing timers...");
 
-            _updateTimer.Interval = (double)Convert.ToInt32(ConfigurationManager.AppSettings["Update timer interval"]);
+            _updateTimer.Interval = Convert.ToInt32(ConfigurationManager.AppSettings["Update timer interval"]);
             _updateTimer.Elapsed += _updateTimer_Elapsed;
             _updateTimer.Start();
 
-            _keepAliveTimer.Interval = (double)Convert.ToInt32(ConfigurationManager.AppSettings["Keep alive timer interval"]);
+            _keepAliveTimer.Interval = Convert.ToInt32(ConfigurationManager.AppSettings["Keep alive timer interval"]);
             _keepAliveTimer.Elapsed += _keepAliveTimer_Elapsed;
             _keepAliveTimer.Start();
 
@@ -596,9 +596,9 @@ namespace Solneno.NPoint.Manager
             CleanupDirectory(dirLog, daysToSaveBackup);
         }
 
-        private void CleanupDirectory(DirectoryInfo dirBackup, TimeSpan daysToSaveBackup)
+        private void CleanupDirectory(DirectoryInfo directory, TimeSpan daysToSaveBackup)
         {
-            foreach (FileInfo file in dirBackup.GetFiles())
+            foreach (FileInfo file in directory.GetFiles())
             {
                 if (DateTime.Now - file.LastWriteTime > daysToSaveBackup)
                 {
@@ -681,7 +681,7 @@ namespace Solneno.NPoint.Manager
             }
 
             _managerLog.Info("Requesting update instructions...");
-            using (B2BHttpClient client = new B2BHttpClient(_config.NPointServiceUrl, _config.NPointServiceUrl, 4194304, 10485760L, 104857600L))
+            using (B2BHttpClient client = new B2BHttpClient(_config.NPointServiceUrl, _config.NPointServiceUrl, B2BHttpClient.DefaultChunkSize, B2BHttpClient.DefaultChunkThreshold, B2BHttpClient.DefaultStreamingMaxReceivedMessageSize))
             {
                 try
                 {

@@ -62,7 +62,7 @@ namespace Solneno.NPoint.Manager
                     Func<string, string, string, string, string, string, bool>? errorSender = static (url, srcId, tgtId, txId, compName, errXml) =>
                     {
                         string response = string.Empty;
-                        using (B2BHttpClient client = new B2BHttpClient(url, null, 4194304, 10485760L, 104857600L))
+                        using (B2BHttpClient client = new B2BHttpClient(url, null, B2BHttpClient.DefaultChunkSize, B2BHttpClient.DefaultChunkThreshold, B2BHttpClient.DefaultStreamingMaxReceivedMessageSize))
                         {
                             return client.SetError(srcId, tgtId, txId, compName, errXml, ref response);
                         }
