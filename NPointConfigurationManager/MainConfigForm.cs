@@ -494,9 +494,9 @@ namespace NPointConfigurationManager
             // not run yet.
             if (AnyChangesInSite)
             {
-                var sitesSettings = SettingsCollection.NPointSettings[CurrentSiteIDEncrypt];
+                var siteSettings = SettingsCollection.NPointSettings[CurrentSiteIDEncrypt];
 
-                if (!IsSiteValid(sitesSettings, out var message))
+                if (!IsSiteValid(siteSettings, out var message))
                 {
                     // Set before reverting, so the selection event raised by the revert is
                     // swallowed instead of validating again.
@@ -510,7 +510,7 @@ namespace NPointConfigurationManager
                 // explicit save. Saving a new site selects its renamed entry, so the site the user
                 // chose is selected again.
                 int selectedIndex = comboSitesList.SelectedIndex;
-                SaveCurrentSite(out sitesSettings);
+                SaveCurrentSite(out siteSettings);
                 AnyChangesInSite = false;
                 comboSitesList.SelectedIndex = selectedIndex;
             }
@@ -577,9 +577,9 @@ namespace NPointConfigurationManager
             var folder = (WriteDataFolderSettings)lstImportSettings.SelectedItem;
             var siteToUpdate = SettingsCollection[CurrentSiteIDEncrypt];
 
-            var readerForm = new WriterFolderSettingsForm(AnyChangesInSite, CurrentSiteID, SettingsCollection, siteToUpdate.WriteFolderSettings, folder);
-            readerForm.FormClosed += new FormClosedEventHandler(BackFromChildForm);
-            readerForm.ShowDialog(this);
+            var writerForm = new WriterFolderSettingsForm(AnyChangesInSite, CurrentSiteID, SettingsCollection, siteToUpdate.WriteFolderSettings, folder);
+            writerForm.FormClosed += new FormClosedEventHandler(BackFromChildForm);
+            writerForm.ShowDialog(this);
         }
 
         /// <summary>
@@ -602,9 +602,9 @@ namespace NPointConfigurationManager
         /// </summary>
         private void toolStripBtnAddNew_Click(object sender, EventArgs e)
         {
-            var sitesSettings = SettingsCollection.NPointSettings[CurrentSiteIDEncrypt];
+            var siteSettings = SettingsCollection.NPointSettings[CurrentSiteIDEncrypt];
 
-            if (!IsSiteValid(sitesSettings, out var message))
+            if (!IsSiteValid(siteSettings, out var message))
             {
                 MessageBox.Show(message, "Validation failed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
@@ -623,7 +623,7 @@ namespace NPointConfigurationManager
 
                 if (saveSite == DialogResult.Yes)
                 {
-                    if (SaveCurrentSite(out sitesSettings) && SaveConfigurationToFile())
+                    if (SaveCurrentSite(out siteSettings) && SaveConfigurationToFile())
                     {
                         AnyChanges = AnyChangesInSite = false;
                         DisableSaveButton();
@@ -829,19 +829,19 @@ namespace NPointConfigurationManager
 
                 currentSite.CompanyName = tbCompanyName.Text;
 
-                int lastSiteIndex = -1;
+                int newSiteIndex = -1;
                 if (IsNewSite)
                 {
-                    lastSiteIndex = UpdateNewSiteName(currentSite.NPointSettingsID, currentSite.CompanyName);
+                    newSiteIndex = UpdateNewSiteName(currentSite.NPointSettingsID, currentSite.CompanyName);
                     IsNewSite = false;
                 }
 
                 // Cleared before the selection change below, so the selection handler this may
                 // raise takes its reload branch instead of validating and saving again.
                 AnyChangesInSite = false;
-                if (lastSiteIndex != -1)
+                if (newSiteIndex != -1)
                 {
-                    comboSitesList.SelectedIndex = lastSiteIndex;
+                    comboSitesList.SelectedIndex = newSiteIndex;
                 }
 
                 return true;
@@ -881,11 +881,11 @@ namespace NPointConfigurationManager
         /// <summary>
         /// Collects every failure rather than stopping at the first, one line each, so the message
         /// lists all problems at once; message is an empty string when the site is valid. The field
-        /// checks read the text boxes, and only the import folder rule reads sitesSettings.
+        /// checks read the text boxes, and only the import folder rule reads siteSettings.
         /// Example: an empty Source ID plus a URL rejected by UtilMethods.IsValidUrl yields two
         /// lines.
         /// </summary>
-        private bool IsSiteValid(NPointSettings sitesSettings, out string message)
+        private bool IsSiteValid(NPointSettings siteSettings, out string message)
         {
             bool isValid = true;
 
@@ -925,7 +925,7 @@ namespace NPointConfigurationManager
                 isValid = false;
             }
 
-            if (!IsAnyOfTheWriterFoldersIsDefault(sitesSettings.WriteFolderSettings))
+            if (!IsAnyOfTheWriterFoldersIsDefault(siteSettings.WriteFolderSettings))
             {
                 sb.AppendLine(" - At least one of the Import folders must have 'Default' as it's session");
                 isValid = false;
@@ -1001,19 +1001,19 @@ namespace NPointConfigurationManager
             var splash = new SplashScreen(this, "Refreshing...", Color.Aquamarine);
             splash.Show();
 
-            var b = new NetNamedPipeBinding
+            var binding = new NetNamedPipeBinding
             {
                 CloseTimeout = GetNamedPipeTimeout("NamedPipe close timeout seconds", 60),
                 OpenTimeout = GetNamedPipeTimeout("NamedPipe open timeout seconds", 60),
                 ReceiveTimeout = GetNamedPipeTimeout("NamedPipe receive timeout seconds", 600),
                 SendTimeout = GetNamedPipeTimeout("NamedPipe send timeout seconds", 60)
             };
-            var serverFactory = new ChannelFactory<INPointManager>(b);
+            var serverFactory = new ChannelFactory<INPointManager>(binding);
             try
             {
                 var managerServiceAddress = ConfigurationManager.AppSettings["ManagerServiceAddress"];
-                var prx = serverFactory.CreateChannel(new EndpointAddress(managerServiceAddress));
-                var refreshResult = prx.RefreshService();
+                var managerProxy = serverFactory.CreateChannel(new EndpointAddress(managerServiceAddress));
+                var refreshResult = managerProxy.RefreshService();
                 if (refreshResult)
                 {
                     _logger.Info("NPoint service refreshed successfully.");
@@ -1289,9 +1289,9 @@ namespace NPointConfigurationManager
         {
             // Passing null as the folder opens the import editor without an existing entry, unlike
             // the double-click path, which passes the selected one.
-            var readerForm = new WriterFolderSettingsForm(AnyChangesInSite, CurrentSiteID, SettingsCollection, SettingsCollection[CurrentSiteIDEncrypt].WriteFolderSettings, null);
-            readerForm.FormClosed += new FormClosedEventHandler(BackFromChildForm);
-            readerForm.ShowDialog(this);
+            var writerForm = new WriterFolderSettingsForm(AnyChangesInSite, CurrentSiteID, SettingsCollection, SettingsCollection[CurrentSiteIDEncrypt].WriteFolderSettings, null);
+            writerForm.FormClosed += new FormClosedEventHandler(BackFromChildForm);
+            writerForm.ShowDialog(this);
         }
 
         /// <summary>
@@ -1527,19 +1527,19 @@ namespace NPointConfigurationManager
             // only that the request was sent; no result is read back.
             if (MessageBox.Show("Are you sure you would like to update nPoint software?", "", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question) == DialogResult.Yes)
             {
-                var b = new NetNamedPipeBinding
+                var binding = new NetNamedPipeBinding
                 {
                     CloseTimeout = GetNamedPipeTimeout("NamedPipe close timeout seconds", 60),
                     OpenTimeout = GetNamedPipeTimeout("NamedPipe open timeout seconds", 60),
                     ReceiveTimeout = GetNamedPipeTimeout("NamedPipe receive timeout seconds", 600),
                     SendTimeout = GetNamedPipeTimeout("NamedPipe send timeout seconds", 60)
                 };
-                var serverFactory = new ChannelFactory<INPointManager>(b);
+                var serverFactory = new ChannelFactory<INPointManager>(binding);
                 try
                 {
                     var managerServiceAddress = ConfigurationManager.AppSettings["ManagerServiceAddress"];
-                    var prx = serverFactory.CreateChannel(new EndpointAddress(managerServiceAddress));
-                    prx.UpdateNow();
+                    var managerProxy = serverFactory.CreateChannel(new EndpointAddress(managerServiceAddress));
+                    managerProxy.UpdateNow();
                     serverFactory.Close();
                     MessageBox.Show("Update process started on NPoint Manager");
                 }

@@ -190,14 +190,14 @@ namespace NPointConfigurationManager
         /// Toggles the attachment editor controls as a group; the Add button, Cancel button and
         /// list box are left to the callers.
         /// </summary>
-        private void EnableDisableAttachemntFolderUpdate(bool flag)
+        private void EnableDisableAttachemntFolderUpdate(bool enabled)
         {
-            btnUpdateAttFolder.Enabled = flag;
-            btnRemove.Enabled = flag;
-            tbAttachmentFileType.Enabled = flag;
-            tbAttachmentPath.Enabled = flag;
-            comboAttachmentEncoding.Enabled = flag;
-            btnAttBrowse.Enabled = flag;
+            btnUpdateAttFolder.Enabled = enabled;
+            btnRemove.Enabled = enabled;
+            tbAttachmentFileType.Enabled = enabled;
+            tbAttachmentPath.Enabled = enabled;
+            comboAttachmentEncoding.Enabled = enabled;
+            btnAttBrowse.Enabled = enabled;
         }
 
         /// <summary>

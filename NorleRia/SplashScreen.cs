@@ -57,10 +57,10 @@ namespace NorleRia
                 using var graphics = _splashPanel.CreateGraphics();
                 int arch = 90;
                 int arcw = 60;
-                using Pen pen = new Pen(_splashColor);
-                using Pen pen2 = new Pen(_splashPanel.BackColor);
-                pen.Width = 10;
-                pen2.Width = 10;
+                using Pen arcPen = new Pen(_splashColor);
+                using Pen erasePen = new Pen(_splashPanel.BackColor);
+                arcPen.Width = 10;
+                erasePen.Width = 10;
                 // The measured size starts at the panel size, so the loop always shrinks the font
                 // at least once. It starts at the panel width in points and drops one point at a
                 // time until the text fits inside the padding on both sides.
@@ -85,8 +85,8 @@ namespace NorleRia
                     // Each frame draws a 60° coloured arc starting at arch, then paints the
                     // remaining 300° in the background colour to erase the previous frame. At arch
                     // 100, 100–160 is coloured.
-                    graphics.DrawArc(pen, new Rectangle(_padding / 2, _padding / 2, _radius * 2, _radius * 2), arch, arcw);
-                    graphics.DrawArc(pen2, new Rectangle(_padding / 2, _padding / 2, _radius * 2, _radius * 2), arch + arcw, 360 - arcw);
+                    graphics.DrawArc(arcPen, new Rectangle(_padding / 2, _padding / 2, _radius * 2, _radius * 2), arch, arcw);
+                    graphics.DrawArc(erasePen, new Rectangle(_padding / 2, _padding / 2, _radius * 2, _radius * 2), arch + arcw, 360 - arcw);
                     Thread.Sleep(5);
                     arch++;
                     if (arch >= 360) { arch = 0; }
