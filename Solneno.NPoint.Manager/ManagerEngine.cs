@@ -36,6 +36,7 @@ namespace Solneno.NPoint.Manager
         private static readonly TimeSpan WorkerKillTimeout = TimeSpan.FromSeconds(30);
         private readonly ManualResetEventSlim _shutdownEvent = new ManualResetEventSlim(false);
         private volatile bool _stopRequested;
+        private volatile bool _timersInitialized;
 
         public ManagerEngine(NPointManagerService managerController, NPointSettingsCollection config, ErrorMessagingEngine errorMessaging)
         {
@@ -64,6 +65,13 @@ namespace Solneno.NPoint.Manager
             if (_stopRequested)
             {
                 _managerLog.Info("Shutdown was requested during registration — not starting worker processes.");
+                return;
+            }
+
+            // A Refresh while the registration waited to retry has started the workers and the timers already.
+            if (_timersInitialized)
+            {
+                _shutdownEvent.Wait();
                 return;
             }
 
@@ -211,6 +219,12 @@ namespace Solneno.NPoint.Manager
             }
 
             _managerLog.Info("Manager was successfully refreshed");
+
+            //Set the timers up if the start-up registration still waits to retry
+            if (!_timersInitialized)
+            {
+                InitTimers();
+            }
 
             //Restart update and keepalive checks
             _keepAliveTimer.Start();
@@ -516,6 +530,7 @@ namespace Solneno.NPoint.Manager
         private void InitTimers()
         {
             _managerLog.Info("Initializing timers...");
+            _timersInitialized = true;
 
             _updateTimer.Interval = Convert.ToInt32(ConfigurationManager.AppSettings["Update timer interval"]);
             _updateTimer.Elapsed += _updateTimer_Elapsed;

@@ -15,6 +15,7 @@ using System.Reflection;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Solneno;
@@ -174,10 +175,10 @@ namespace NPoint.Pipe.Tests
             return service;
         }
 
-        /// <summary>Waits for the next call of operation and answers it with result; returns the request's body.</summary>
-        private static string Answer(HttpListener service, string operation, string result)
+        /// <summary>Waits for the next call of operation (or the one already received) and answers it with result; returns the request's body.</summary>
+        private static string Answer(HttpListener service, string operation, string result, Task<HttpListenerContext> request = null)
         {
-            var request = service.GetContextAsync();
+            request ??= service.GetContextAsync();
             Assert.True(request.Wait(TimeSpan.FromSeconds(30)));
             string body = new StreamReader(request.Result.Request.InputStream).ReadToEnd();
             request.Result.Response.ContentType = "text/xml; charset=utf-8";
@@ -309,6 +310,32 @@ namespace NPoint.Pipe.Tests
 
             Until(() => Worker("_reader") != null);
             Assert.True(NPointSettingsCollection.Read(AppConfigSettings.ConfigFilePath).Registered);
+        }
+
+        [Fact]
+        public void ARefreshWhileTheFirstRegistrationWaitsStartsTheTimersAndTheRetryStartsNoSecondWorker()
+        {
+            using HttpListener service = NPointService(out string url);
+            WriteSettings(read: true, write: false, serviceUrl: url, registered: false);
+            StartManager();
+            // The start-up registration's call stays unanswered, as if it slept before its retry.
+            Task<HttpListenerContext> startupRegistration = service.GetContextAsync();
+            Assert.True(startupRegistration.Wait(TimeSpan.FromSeconds(30)));
+
+            Task<bool> refresh = Task.Run(() => Client<INPointManager>("net.pipe://localhost/PipeTestsManager", out ChannelFactory<INPointManager> factory).RefreshService());
+            Answer(service, "RegisterNPoint", "<RegisterNPointResult>true</RegisterNPointResult>");
+            Assert.True(refresh.Result);
+            Process killed = Worker("_reader");
+            killed.Kill();
+            Until(() => Worker("_reader") != killed && Running(Pid("_reader")));
+            int reader = Pid("_reader");
+
+            Answer(service, "RegisterNPoint", "<RegisterNPointResult>true</RegisterNPointResult>", startupRegistration);
+            Thread.Sleep(3000);
+
+            Assert.Equal(reader, Pid("_reader"));
+            Assert.True(_host.StopAsync().Wait(TimeSpan.FromSeconds(60)));
+            Until(() => !Running(reader), 5);
         }
 
         [Fact]
